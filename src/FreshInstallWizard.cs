@@ -186,7 +186,7 @@ namespace Updater
 				return;
 			}
 
-			if (_packageInformation.MessageCode == MessageCode.UserBlockedFromServerInstall)
+			if ((MessageCode)_packageInformation.MessageCode == MessageCode.UserBlockedFromServerInstall)
 			{
 				LastError = MessageCode.UserBlockedFromServerInstall;
 				SetState(WizardState.Error);

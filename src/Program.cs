@@ -265,8 +265,16 @@ namespace Updater
             controller.Run(string.Empty, string.Empty, string.Empty);
         }
 
+        /// <summary>
+        /// The wizard runs in its window: this returns when the window is closed, or at once when
+        /// there is none.
+        /// </summary>
         private void FreshInstall()
         {
+            if (_windowThread != null)
+            {
+                _windowThread.Join();
+            }
         }
 
         /// <summary>
@@ -319,6 +327,7 @@ namespace Updater
                 ClickonceUpdateController clickOnceInstaller = new ClickonceUpdateController(installationManifest, true,
                                                                   launch, _progress, _remoteStatus,
                                                                   _commandLineSwitches.SessionToken, true, _commandLineSwitches.ProductId);
+                clickOnceInstaller.OnComplete += ClickonceInstaller_OnComplete;
                 clickOnceInstaller.Run();
             }
             else

@@ -1,0 +1,8 @@
+namespace Updater.Prerequsites
+{
+    public enum Prerequisite
+    {
+        VCPlus2015Runtime,
+        DotNet48
+    }
+}

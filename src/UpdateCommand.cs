@@ -1,0 +1,12 @@
+namespace Updater
+{
+    public enum UpdateCommand
+    {
+        Unknown,
+        Install,
+        FreshInstall,
+        Uninstall,
+        Upgrade,
+        RemoveClickOnce
+    }
+}
