@@ -100,6 +100,13 @@ namespace Updater
                 AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
                 {
                     String resourceName = new AssemblyName(args.Name).Name + ".dll";
+                    // An assembly loaded from bytes is not found by name again: hand back that
+                    // copy, or its types would not match those of a second copy.
+                    Assembly loaded = Array.Find(AppDomain.CurrentDomain.GetAssemblies(), element => element.GetName().Name + ".dll" == resourceName);
+                    if (loaded != null)
+                    {
+                        return loaded;
+                    }
                     // Array.Find returns null when no resource matches, so
                     // GetManifestResourceStream gets a null name.
                     String resource = Array.Find(GetType().Assembly.GetManifestResourceNames(), element => element.EndsWith(resourceName));
