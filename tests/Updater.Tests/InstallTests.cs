@@ -1,0 +1,78 @@
+using System.IO;
+using System.Linq;
+using Updater.Shell;
+using Xunit;
+
+namespace Updater.Tests
+{
+    public class InstallTests
+    {
+        [Fact]
+        public void InstallPlacesTheReleaseShortcutAndUninstallEntry()
+        {
+            using (var sandbox = new Sandbox())
+            {
+                string release = Path.Combine(sandbox.Root, "release");
+                SampleRelease.Create(release, "6.3.0.12");
+
+                Assert.Equal(0, sandbox.Run(release, "/install", SampleRelease.Manifest, "/silent"));
+
+                string installed = sandbox.VersionFolder("6.3.0.12");
+                Assert.True(File.Exists(Path.Combine(installed, "MELTANO ONE.exe")));
+                Assert.True(File.Exists(Path.Combine(installed, "lib", "core.dll")));
+                Assert.True(File.Exists(Path.Combine(installed, "Branding", "app.ico")));
+                Assert.Equal("prod", File.ReadAllText(Path.Combine(installed, "settings.config")));
+                Assert.True(File.Exists(Path.Combine(installed, "updater.exe")));
+                Assert.True(File.Exists(Path.Combine(installed, "InstallationDate.txt")));
+                Assert.True(File.Exists(Path.Combine(sandbox.InstallRoot, "updater.exe")));
+
+                using (var link = new ShellLink(Path.Combine(sandbox.Desktop, "MELTANO T1 Brand.lnk")))
+                {
+                    Assert.Equal(Path.Combine(installed, "MELTANO ONE.exe"), Normalize(link.Target));
+                    Assert.Equal(installed, Normalize(link.WorkingDirectory));
+                    Assert.Equal(Path.Combine(installed, "Branding", "app.ico"), Normalize(link.IconPath));
+                    Assert.Equal("MELTANOWealth.MELTANOONE", link.GetAppUserModelId());
+                }
+
+                var entry = sandbox.UninstallEntry("MELTANO ONE");
+                Assert.Equal("MELTANO T1 Brand", entry["DisplayName"]);
+                Assert.Equal("6.3.0.12", entry["DisplayVersion"]);
+                Assert.Equal(installed, Normalize(entry["InstallLocation"]));
+                string updater = Path.Combine(sandbox.InstallRoot, "updater.exe");
+                Assert.Equal("\"" + updater + "\" /uninstall \"MELTANO ONE\"", Normalize(entry["UninstallString"]));
+                Assert.Equal("\"" + updater + "\" /uninstall \"MELTANO ONE\" /silent", Normalize(entry["QuietUninstallString"]));
+                Assert.Equal(Path.Combine(installed, SampleRelease.Manifest), Normalize(entry["InstallSource"]));
+                Assert.Equal(release, entry["InstallSourceLocation"]);
+                Assert.Equal("Hybrid", entry["installationType"]);
+                Assert.Equal("Prod", entry["environment"]);
+                Assert.NotNull(sandbox.RegistryKey(@"SOFTWARE\Classes\MELTANO-ONE-launcher\shell\open\command"));
+            }
+        }
+
+        [Fact]
+        public void AMissingPackageInstallsNothing()
+        {
+            using (var sandbox = new Sandbox())
+            {
+                string release = Path.Combine(sandbox.Root, "release");
+                SampleRelease.Create(release, "6.3.0.12");
+                File.Delete(Path.Combine(release, "MELTANO ONE_6_3_0_12_brand.zip"));
+
+                Assert.Equal(0, sandbox.Run(release, "/install", SampleRelease.Manifest, "/silent"));
+
+                Assert.False(Directory.Exists(sandbox.VersionFolder("6.3.0.12")));
+                Assert.Null(sandbox.UninstallEntry("MELTANO ONE"));
+                Assert.Empty(Directory.GetFiles(sandbox.Desktop));
+                Assert.Contains("MELTANO ONE_6_3_0_12_brand.zip does not exist", sandbox.Log);
+            }
+        }
+
+        /// <summary>
+        /// The manifest's root keeps its Windows separator; Mono's IOMAP resolves it.
+        /// </summary>
+        internal static string Normalize(string path)
+        {
+            return path.Replace('\\', '/');
+        }
+    }
+}
