@@ -12,7 +12,7 @@ namespace Updater.Tests
         public const string Manifest = "MELTANO ONE.xml";
 
         /// <summary>
-        /// With deploy, every file carries the ".deploy" suffix of a published release folder.
+        /// With deploy, the zips carry the ".deploy" suffix of a published release folder.
         /// Returns the manifest's path.
         /// </summary>
         public static string Create(string directory, string version, bool deploy = false)
@@ -34,7 +34,7 @@ namespace Updater.Tests
                 zip.Save(Path.Combine(directory, name + "_brand.zip" + suffix));
             }
 
-            string manifest = Path.Combine(directory, Manifest + suffix);
+            string manifest = Path.Combine(directory, Manifest);
             File.WriteAllText(manifest, string.Format(@"<?xml version=""1.0"" encoding=""utf-8""?>
 <installation manifestVersion=""1.0"">
   <identity name=""MELTANO ONE"" version=""{0}"" language=""en-US"" processorArchitecture=""x86"" />

@@ -1,0 +1,69 @@
+using System.IO;
+using Xunit;
+
+namespace Updater.Tests
+{
+    [Collection(VendorServer.Collection)]
+    public class UpgradeTests
+    {
+        [Fact]
+        public void UpgradeInstallsTheLocalReleaseOfThatVersion()
+        {
+            using (var sandbox = Installed("6.3.0.12"))
+            {
+                SampleRelease.Create(Path.Combine(sandbox.InstallRoot, "Packages", "MELTANO ONE_6_3_0_13"), "6.3.0.13", deploy: true);
+
+                Assert.Equal(0, sandbox.Run(sandbox.Root, "/upgrade", "6.3.0.13", "/productid", "MELTANO ONE", "/silent"));
+
+                AssertUpgradedTo(sandbox, "6.3.0.13");
+            }
+        }
+
+        [Fact]
+        public void UpgradeDownloadsTheReleaseTheServerAssigns()
+        {
+            using (var sandbox = Installed("6.3.0.12"))
+            {
+                VendorServer.SetUsers("alice", "6.3.0.21", false);
+                VendorServer.Publish("6.3.0.21");
+
+                Assert.Equal(0, sandbox.Run(sandbox.Root, "/upgrade", "6.3.0.21", "/productid", "MELTANO ONE",
+                    "/checkserver", "/token", VendorServer.SignIn(), "/silent"));
+
+                AssertUpgradedTo(sandbox, "6.3.0.21");
+                Assert.True(File.Exists(Path.Combine(sandbox.InstallRoot, "Packages", "MELTANO ONE_6_3_0_21", "MELTANO ONE_6_3_0_21_base.zip")));
+            }
+        }
+
+        [Fact]
+        public void AVersionThatNoSourceHasInstallsNothing()
+        {
+            using (var sandbox = Installed("6.3.0.12"))
+            {
+                Assert.Equal(0, sandbox.Run(sandbox.Root, "/upgrade", "6.3.0.99", "/productid", "MELTANO ONE", "/silent"));
+
+                Assert.False(Directory.Exists(sandbox.VersionFolder("6.3.0.99")));
+                Assert.True(Directory.Exists(sandbox.VersionFolder("6.3.0.12")));
+                Assert.Equal("6.3.0.12", sandbox.UninstallEntry("MELTANO ONE")["DisplayVersion"]);
+                Assert.Contains("Manifest doesn't exist", sandbox.Log);
+            }
+        }
+
+        private static Sandbox Installed(string version)
+        {
+            var sandbox = new Sandbox();
+            string release = Path.Combine(sandbox.Root, "release");
+            SampleRelease.Create(release, version);
+            Assert.Equal(0, sandbox.Run(release, "/install", SampleRelease.Manifest, "/silent"));
+            return sandbox;
+        }
+
+        private static void AssertUpgradedTo(Sandbox sandbox, string version)
+        {
+            Assert.Equal("entry point " + version, File.ReadAllText(Path.Combine(sandbox.VersionFolder(version), "MELTANO ONE.exe")));
+            Assert.False(Directory.Exists(sandbox.VersionFolder("6.3.0.12")));
+            Assert.Equal(version, sandbox.UninstallEntry("MELTANO ONE")["DisplayVersion"]);
+            Assert.Equal(new[] { Path.Combine(sandbox.Desktop, "MELTANO T1 Brand.lnk") }, Directory.GetFiles(sandbox.Desktop));
+        }
+    }
+}
