@@ -15,14 +15,11 @@ namespace Updater.Clickonce
 
         public static string FindPublisherName(bool isQa)
         {
-            using (RegistryKey uninstallKey = Registry.CurrentUser.OpenSubKey(UninstallRegSubKey))
+            foreach (string name in FindEntries(isQa))
             {
-                foreach (string name in FindEntries(isQa))
+                using (RegistryKey entry = Registry.CurrentUser.OpenSubKey(UninstallRegSubKey + "\\" + name))
                 {
-                    using (RegistryKey entry = uninstallKey.OpenSubKey(name))
-                    {
-                        return entry.GetValue("Publisher") as string ?? string.Empty;
-                    }
+                    return entry.GetValue("Publisher") as string ?? string.Empty;
                 }
             }
             return string.Empty;

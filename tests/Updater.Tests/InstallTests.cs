@@ -67,6 +67,28 @@ namespace Updater.Tests
             }
         }
 
+        [Fact]
+        public void ClickOnceUpgradeRemovesTheLegacyInstall()
+        {
+            using (var sandbox = new Sandbox())
+            {
+                string release = Path.Combine(sandbox.Root, "release");
+                SampleRelease.Create(release, "6.3.0.12");
+                sandbox.WriteRegistryKey(CleanupClickOnceTests.UninstallKey + "prod-entry", CleanupClickOnceTests.Entry(CleanupClickOnceTests.ProductionKey));
+                string appref = Path.Combine(sandbox.Desktop, "Minerex ONE 5.0.appref-ms");
+                File.WriteAllText(appref, "https://install.product.example/Minerex ONE.application#Minerex ONE.application, Culture=neutral, PublicKeyToken=" + CleanupClickOnceTests.ProductionKey, System.Text.Encoding.Unicode);
+                string store = Path.Combine(sandbox.LocalAppData, "Apps", "2.0", "X1", "Y2", "mine..tion_" + CleanupClickOnceTests.ProductionKey + "_0005.0009_0a1b2c3d4e5f6a7b");
+                Directory.CreateDirectory(store);
+
+                Assert.Equal(0, sandbox.Run(release, "/install", SampleRelease.Manifest, "/clickonce", "/silent"));
+
+                Assert.Null(sandbox.UninstallEntry("prod-entry"));
+                Assert.False(File.Exists(appref));
+                Assert.False(Directory.Exists(store));
+                Assert.Equal("ClickOnce", sandbox.UninstallEntry("MELTANO ONE")["installationType"]);
+            }
+        }
+
         /// <summary>
         /// The manifest's root keeps its Windows separator; Mono's IOMAP resolves it.
         /// </summary>
