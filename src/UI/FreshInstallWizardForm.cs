@@ -42,7 +42,7 @@ namespace Updater.UI
                 return;
             }
 
-            Logger.Info("FreshInstallWizardForm: showing {0}", state);
+            Logger.Info("FreshInstallWizardForm: showing {0} {1}", state, state == WizardState.Error ? _wizard.LastError.ToString() : string.Empty);
             switch (state)
             {
                 case WizardState.SignIn:

@@ -138,8 +138,8 @@ class Handler(BaseHTTPRequestHandler):
         manifests = glob.glob(os.path.join(ROOT, "packages", glob.escape(folder), "*.xml")) if folder else []
         if len(manifests) != 1:
             return answer(False, 4, f"Package for version {version} was not found", version=version)
-        url = "https://%s/packages/%s/%s" % (host, urllib.parse.quote(folder),
-                                             urllib.parse.quote(os.path.basename(manifests[0])))
+        # Names as they are: the client takes the manifest's file name from the URL.
+        url = "https://%s/packages/%s/%s" % (host, folder, os.path.basename(manifests[0]))
         answer(True, 0, "", url, version, brand)
 
     def package_file(self, rel):
