@@ -409,6 +409,17 @@ namespace Updater
                 = new Thread(
                 () =>
                 {
+                    // The form is made after the delay too: under Mono, building it while the main
+                    // thread draws a message box corrupts libgdiplus' text layout.
+                    try
+                    {
+                        Thread.Sleep(milisecondDelay);
+                    }
+                    catch (Exception)
+                    {
+                        // do not throw this exception up
+                        return;
+                    }
                     if (updateCommand == UpdateCommand.Install)
                     {
                         form = new Updater.UI.InstallForm(installationProgress);
@@ -432,15 +443,6 @@ namespace Updater
                     {
                         form.TopMost = true;
                     }
-                    try
-                    {
-                        Thread.Sleep(milisecondDelay);
-                    }
-                    catch (Exception)
-                    {
-                        // do not throw this exception up
-                        return;
-                    }
                     if (form != null)
                     {
                         form.Show();
@@ -450,6 +452,9 @@ namespace Updater
                     Application.Run();
                 });
             _windowThread.SetApartmentState(ApartmentState.STA);
+            // Mono's Application.Exit does not end another thread's loop, so the window must not
+            // keep the process alive once Run returns.
+            _windowThread.IsBackground = true;
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
