@@ -420,6 +420,9 @@ namespace Updater
                         // do not throw this exception up
                         return;
                     }
+                    // Enabled here, Mono's hidden parent window, which receives ExitThread's quit
+                    // message, belongs to this thread.
+                    Application.EnableVisualStyles();
                     if (updateCommand == UpdateCommand.Install)
                     {
                         form = new Updater.UI.InstallForm(installationProgress);
@@ -455,7 +458,6 @@ namespace Updater
             // Mono's Application.Exit does not end another thread's loop, so the window must not
             // keep the process alive once Run returns.
             _windowThread.IsBackground = true;
-            Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
             _windowThread.Start();
