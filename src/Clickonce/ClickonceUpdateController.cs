@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Threading;
 using Updater.Log;
@@ -76,6 +77,12 @@ namespace Updater.Clickonce
                 }
                 _remoteStatus.DownloadingPackageComplete();
                 _installationProgress.UpdateOverallStatus(100, "Installation", success ? "Complete" : "Failed");
+            }
+            catch (Win32Exception ex)
+            {
+                // Its message holds the command line, and with it the session token.
+                message = "Windows' ClickOnce host could not be started (error " + ex.NativeErrorCode + ")";
+                Logger.Error("ClickonceUpdateController: {0}", message);
             }
             catch (Exception ex)
             {

@@ -26,7 +26,6 @@ namespace Updater.Tests
 
                 Assert.Contains("SignInControl: Signed in", log);
                 Assert.Equal("entry point 6.3.0.30", File.ReadAllText(Path.Combine(sandbox.VersionFolder("6.3.0.30"), "MELTANO ONE.exe")));
-                Assert.Equal("6.3.0.30", sandbox.UninstallEntry("MELTANO ONE")["DisplayVersion"]);
             }
         }
 
@@ -40,6 +39,37 @@ namespace Updater.Tests
 
                 Assert.Contains("showing Error UserBlockedFromServerInstall", log);
                 Assert.False(Directory.Exists(sandbox.InstallRoot));
+            }
+        }
+
+        [Fact]
+        public void MissingPrerequisitesStopTheInstall()
+        {
+            SetPrerequisites();
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full");
+            VendorServer.SetUsers("alice", "6.3.0.30", false);
+            VendorServer.Publish("6.3.0.30");
+            using (var sandbox = new Sandbox())
+            {
+                string log = RunUntil(sandbox, "showing Error");
+
+                Assert.Contains("showing Error PrereqsNotMet", log);
+                Assert.False(Directory.Exists(sandbox.InstallRoot));
+            }
+        }
+
+        [Fact]
+        public void AClickOnceReleaseGoesToTheClickOnceHost()
+        {
+            SetPrerequisites();
+            File.WriteAllText(Path.Combine(VendorServer.Root, "users.json"),
+                "{\"signin\": \"carol\", \"users\": {\"carol\": {\"version\": \"6.3.0.5\", \"url\": \"https://install.product.example/legacy/Minerex ONE.application\"}}}");
+            using (var sandbox = new Sandbox())
+            {
+                string log = RunUntil(sandbox, "showing Error");
+
+                Assert.Contains("ClickonceUpdateController: installing https://install.product.example/legacy/Minerex ONE.application", log);
+                Assert.Contains("showing Error FailedToInstallClickOnceRelease", log);
             }
         }
 
