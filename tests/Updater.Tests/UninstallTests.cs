@@ -12,9 +12,7 @@ namespace Updater.Tests
         {
             using (var sandbox = new Sandbox())
             {
-                string release = Path.Combine(sandbox.Root, "release");
-                SampleRelease.Create(release, "6.3.0.12");
-                Assert.Equal(0, sandbox.Run(release, "/install", SampleRelease.Manifest, "/silent"));
+                sandbox.InstallSample("6.3.0.12");
                 Directory.CreateDirectory(Path.Combine(sandbox.InstallRoot, "Packages", "MELTANO ONE_6_3_0_12"));
                 Directory.CreateDirectory(Path.Combine(sandbox.LocalAppData, "RDC"));
                 Directory.CreateDirectory(Path.Combine(sandbox.Home, ".config", "Minerex ONE"));
@@ -38,9 +36,7 @@ namespace Updater.Tests
         {
             using (var sandbox = new Sandbox())
             {
-                string release = Path.Combine(sandbox.Root, "release");
-                SampleRelease.Create(release, "6.3.0.12");
-                Assert.Equal(0, sandbox.Run(release, "/install", SampleRelease.Manifest, "/silent"));
+                sandbox.InstallSample("6.3.0.12");
 
                 Assert.Equal(0, sandbox.Run(sandbox.Root, "/uninstall", "Nothing", "/silent"));
 

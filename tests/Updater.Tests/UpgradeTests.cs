@@ -52,9 +52,7 @@ namespace Updater.Tests
         private static Sandbox Installed(string version)
         {
             var sandbox = new Sandbox();
-            string release = Path.Combine(sandbox.Root, "release");
-            SampleRelease.Create(release, version);
-            Assert.Equal(0, sandbox.Run(release, "/install", SampleRelease.Manifest, "/silent"));
+            sandbox.InstallSample(version);
             return sandbox;
         }
 
