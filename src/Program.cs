@@ -420,8 +420,8 @@ namespace Updater
                         // do not throw this exception up
                         return;
                     }
-                    // Enabled here, Mono's hidden parent window, which receives ExitThread's quit
-                    // message, belongs to this thread.
+                    // Enabled on this thread so that, under Mono, the hidden parent window that
+                    // receives ExitThread's quit message belongs to it.
                     Application.EnableVisualStyles();
                     if (updateCommand == UpdateCommand.Install)
                     {
