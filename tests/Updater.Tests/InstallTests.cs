@@ -15,8 +15,10 @@ namespace Updater.Tests
                 string release = Path.Combine(sandbox.Root, "release");
                 SampleRelease.Create(release, "6.3.0.12");
 
-                Assert.Equal(0, sandbox.Run(release, "/install", SampleRelease.Manifest, "/silent"));
+                Assert.Equal(0, sandbox.Run(release, "/install", SampleRelease.Manifest, "/silent", "/pipe", "net.pipe://localhost/updater"));
 
+                // Mono has no net.pipe channel: the install goes on without the client.
+                Assert.Contains("Failed to open pipe net.pipe://localhost/updater", sandbox.Log);
                 string installed = sandbox.VersionFolder("6.3.0.12");
                 Assert.True(File.Exists(Path.Combine(installed, "MELTANO ONE.exe")));
                 Assert.True(File.Exists(Path.Combine(installed, "lib", "core.dll")));
