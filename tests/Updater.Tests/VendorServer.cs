@@ -16,11 +16,14 @@ namespace Updater.Tests
 
         public static readonly string Root = Environment.GetEnvironmentVariable("VENDOR_STANDIN_ROOT") ?? "/tmp/vendor-standin";
 
-        public static void SetUsers(string signIn, string version, bool blocked)
+        /// <summary>
+        /// With url, the server assigns that release instead of one from its packages folder.
+        /// </summary>
+        public static void SetUsers(string signIn, string version, bool blocked, string url = "")
         {
             File.WriteAllText(Path.Combine(Root, "users.json"), string.Format(
-                "{{\"signin\": \"{0}\", \"users\": {{\"{0}\": {{\"version\": \"{1}\", \"blocked\": {2}}}}}}}",
-                signIn, version, blocked ? "true" : "false"));
+                "{{\"signin\": \"{0}\", \"users\": {{\"{0}\": {{\"version\": \"{1}\", \"blocked\": {2}, \"url\": \"{3}\"}}}}}}",
+                signIn, version, blocked ? "true" : "false", url));
         }
 
         public static void Publish(string version)

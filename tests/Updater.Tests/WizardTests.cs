@@ -62,8 +62,7 @@ namespace Updater.Tests
         public void AClickOnceReleaseGoesToTheClickOnceHost()
         {
             SetPrerequisites();
-            File.WriteAllText(Path.Combine(VendorServer.Root, "users.json"),
-                "{\"signin\": \"carol\", \"users\": {\"carol\": {\"version\": \"6.3.0.5\", \"url\": \"https://install.product.example/legacy/Minerex ONE.application\"}}}");
+            VendorServer.SetUsers("carol", "6.3.0.5", false, "https://install.product.example/legacy/Minerex ONE.application");
             using (var sandbox = new Sandbox())
             {
                 string log = RunUntil(sandbox, "showing Error");
