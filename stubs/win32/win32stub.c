@@ -1,6 +1,7 @@
 /*
  * Stand-in for the two Windows-only natives that Updater.exe calls, for running it under Mono.
- * Updater.exe.config maps wininet.dll and gdi32.dll to this library (a Mono dllmap).
+ * setup.sh installs it for the whole machine, as wininet.dll and gdi32.dll are on Windows, and maps
+ * both names to it for every copy of Updater.exe (a Mono dllmap in Updater.config).
  *
  * InternetGetCookieW: WinINet's cookie store does not exist here, so there is never a cookie.
  * AddFontMemResourceEx: the fonts are loaded through System.Drawing's PrivateFontCollection

@@ -22,7 +22,10 @@ namespace Updater.Tests
             VendorServer.Publish("6.3.0.30");
             using (var sandbox = new Sandbox())
             {
-                string log = RunUntil(sandbox, "showing Success");
+                // The wizard is handed out as one file: a lone copy runs it.
+                string lone = Path.Combine(sandbox.Root, "Updater.exe");
+                File.Copy(Sandbox.UpdaterExe, lone);
+                string log = RunUntil(sandbox, lone, "showing Success");
 
                 Assert.Contains("SignInControl: Signed in", log);
                 Assert.Equal("entry point 6.3.0.30", File.ReadAllText(Path.Combine(sandbox.VersionFolder("6.3.0.30"), "MELTANO ONE.exe")));
@@ -35,7 +38,7 @@ namespace Updater.Tests
             VendorServer.SetUsers("bob", "6.3.0.30", true);
             using (var sandbox = new Sandbox())
             {
-                string log = RunUntil(sandbox, "showing Error");
+                string log = RunUntil(sandbox, Sandbox.UpdaterExe, "showing Error");
 
                 Assert.Contains("showing Error UserBlockedFromServerInstall", log);
                 Assert.False(Directory.Exists(sandbox.InstallRoot));
@@ -51,7 +54,7 @@ namespace Updater.Tests
             VendorServer.Publish("6.3.0.30");
             using (var sandbox = new Sandbox())
             {
-                string log = RunUntil(sandbox, "showing Error");
+                string log = RunUntil(sandbox, Sandbox.UpdaterExe, "showing Error");
 
                 Assert.Contains("showing Error PrereqsNotMet", log);
                 Assert.False(Directory.Exists(sandbox.InstallRoot));
@@ -65,7 +68,7 @@ namespace Updater.Tests
             VendorServer.SetUsers("carol", "6.3.0.5", false, "https://install.product.example/legacy/Minerex ONE.application");
             using (var sandbox = new Sandbox())
             {
-                string log = RunUntil(sandbox, "showing Error");
+                string log = RunUntil(sandbox, Sandbox.UpdaterExe, "showing Error");
 
                 Assert.Contains("ClickonceUpdateController: installing https://install.product.example/legacy/Minerex ONE.application", log);
                 Assert.Contains("showing Error FailedToInstallClickOnceRelease", log);
@@ -76,9 +79,9 @@ namespace Updater.Tests
         /// Starts the wizard and waits for its log to show the text; the window stays open until
         /// closed, so the process is ended then.
         /// </summary>
-        private static string RunUntil(Sandbox sandbox, string text)
+        private static string RunUntil(Sandbox sandbox, string exe, string text)
         {
-            using (Process process = sandbox.Start(sandbox.Root, Sandbox.UpdaterExe))
+            using (Process process = sandbox.Start(sandbox.Root, exe))
             {
                 try
                 {
