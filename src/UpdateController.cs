@@ -381,6 +381,11 @@ namespace Updater
                 try
                 {
                     Logger.Info("UpdateController:Copy exe {0} to {1}", entryExe, executableFilePath);
+                    // Windows refuses to copy the running exe onto itself; Mono would empty it first.
+                    if (string.Equals(Path.GetFullPath(entryExe), Path.GetFullPath(executableFilePath), StringComparison.OrdinalIgnoreCase))
+                    {
+                        throw new IOException("The running executable is the copy's own target");
+                    }
                     File.Copy(entryExe, executableFilePath, true);
                 }
                 catch (Exception e)
