@@ -10,6 +10,14 @@ namespace Updater
     {
         public event EventHandler<InstallationProgressEventArgs> ProgressChanged;
 
+        private readonly object _lock = new object();
+
+        /// <summary>
+        /// Each field as last reported (null before any report), for a window built after the
+        /// reports began.
+        /// </summary>
+        public InstallationProgressEventArgs Last { get; private set; }
+
         public void UpdateOverallStatus(int percent, string message, string statusMessage)
         {
             Raise(new InstallationProgressEventArgs { OverallPercent = percent, OverallMessage = message, OverallStatusMessage = statusMessage });
@@ -32,6 +40,19 @@ namespace Updater
 
         private void Raise(InstallationProgressEventArgs e)
         {
+            lock (_lock)
+            {
+                InstallationProgressEventArgs last = Last ?? new InstallationProgressEventArgs();
+                Last = new InstallationProgressEventArgs
+                {
+                    CurrentMessage = e.CurrentMessage ?? last.CurrentMessage,
+                    CurrentStatusMessage = e.CurrentStatusMessage ?? last.CurrentStatusMessage,
+                    CurrentPercent = e.CurrentPercent ?? last.CurrentPercent,
+                    OverallMessage = e.OverallMessage ?? last.OverallMessage,
+                    OverallStatusMessage = e.OverallStatusMessage ?? last.OverallStatusMessage,
+                    OverallPercent = e.OverallPercent ?? last.OverallPercent
+                };
+            }
             EventHandler<InstallationProgressEventArgs> handler = ProgressChanged;
             if (handler != null)
             {

@@ -14,6 +14,11 @@ namespace Updater.UI
         {
             InitializeComponent();
             installationProgress.ProgressChanged += InstallationProgressProgressChanged;
+            // The window is built after its delay: it starts from what was reported before.
+            if (installationProgress.Last != null)
+            {
+                InstallationProgressProgressChanged(installationProgress, installationProgress.Last);
+            }
         }
 
         /// <summary>

@@ -1,6 +1,8 @@
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using Updater.Shell;
+using Updater.UI;
 using Xunit;
 
 namespace Updater.Tests
@@ -88,6 +90,23 @@ namespace Updater.Tests
                 Assert.False(File.Exists(appref));
                 Assert.False(Directory.Exists(store));
                 Assert.Equal("ClickOnce", sandbox.UninstallEntry("MELTANO ONE")["installationType"]);
+            }
+        }
+
+        [Fact]
+        public void TheInstallWindowShowsTheProgressReportedBeforeItWasBuilt()
+        {
+            var progress = new InstallationProgress();
+            progress.UpdateOverallStatus(40, "Copy files", "Unzip packages");
+            progress.UpdateCurrentStatus(7, "Unzip", "lib/core.dll");
+
+            using (var view = new ProgressControl(progress))
+            {
+                string[] texts = view.Controls.OfType<Label>().Select(l => l.Text).ToArray();
+                Assert.Contains("OVERALL PROGRESS  Copy files", texts);
+                Assert.Contains("Unzip packages", texts);
+                Assert.Contains("CURRENT PROCESS  Unzip", texts);
+                Assert.Equal(new[] { 7, 40 }, view.Controls.OfType<ProgressBar>().Select(b => b.Value));
             }
         }
 
