@@ -28,7 +28,7 @@ namespace Updater.Tests
                 Assert.Equal("prod", File.ReadAllText(Path.Combine(installed, "settings.config")));
                 Assert.True(File.Exists(Path.Combine(installed, "updater.exe")));
                 Assert.True(File.Exists(Path.Combine(installed, "InstallationDate.txt")));
-                Assert.True(File.Exists(Path.Combine(sandbox.InstallRoot, "updater.exe")));
+                Assert.True(File.Exists(sandbox.RootUpdater));
 
                 using (var link = new ShellLink(Path.Combine(sandbox.Desktop, "MELTANO T1 Brand.lnk")))
                 {
@@ -42,7 +42,7 @@ namespace Updater.Tests
                 Assert.Equal("MELTANO T1 Brand", entry["DisplayName"]);
                 Assert.Equal("6.3.0.12", entry["DisplayVersion"]);
                 Assert.Equal(installed, Normalize(entry["InstallLocation"]));
-                string updater = Path.Combine(sandbox.InstallRoot, "updater.exe");
+                string updater = sandbox.RootUpdater;
                 Assert.Equal("\"" + updater + "\" /uninstall \"MELTANO ONE\"", Normalize(entry["UninstallString"]));
                 Assert.Equal("\"" + updater + "\" /uninstall \"MELTANO ONE\" /silent", Normalize(entry["QuietUninstallString"]));
                 Assert.Equal(Path.Combine(installed, SampleRelease.Manifest), Normalize(entry["InstallSource"]));

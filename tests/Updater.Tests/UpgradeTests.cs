@@ -14,10 +14,10 @@ namespace Updater.Tests
                 SampleRelease.Create(Path.Combine(sandbox.InstallRoot, "Packages", "MELTANO ONE_6_3_0_13"), "6.3.0.13", deploy: true);
 
                 // The root copy that the install placed runs the upgrade and stays whole.
-                Assert.Equal(0, sandbox.RunExe(sandbox.Root, RootUpdater(sandbox), "/upgrade", "6.3.0.13", "/productid", "MELTANO ONE", "/silent"));
+                Assert.Equal(0, sandbox.RunExe(sandbox.Root, sandbox.RootUpdater, "/upgrade", "6.3.0.13", "/productid", "MELTANO ONE", "/silent"));
 
                 AssertUpgradedTo(sandbox, "6.3.0.13");
-                Assert.Equal(new FileInfo(Sandbox.UpdaterExe).Length, new FileInfo(RootUpdater(sandbox)).Length);
+                Assert.Equal(new FileInfo(Sandbox.UpdaterExe).Length, new FileInfo(sandbox.RootUpdater).Length);
             }
         }
 
@@ -29,7 +29,7 @@ namespace Updater.Tests
                 VendorServer.SetUsers("alice", "6.3.0.21", false);
                 VendorServer.Publish("6.3.0.21");
 
-                Assert.Equal(0, sandbox.RunExe(sandbox.Root, RootUpdater(sandbox), "/upgrade", "6.3.0.21", "/productid", "MELTANO ONE",
+                Assert.Equal(0, sandbox.RunExe(sandbox.Root, sandbox.RootUpdater, "/upgrade", "6.3.0.21", "/productid", "MELTANO ONE",
                     "/checkserver", "/token", VendorServer.SignIn(), "/silent"));
 
                 AssertUpgradedTo(sandbox, "6.3.0.21");
@@ -49,11 +49,6 @@ namespace Updater.Tests
                 Assert.Equal("6.3.0.12", sandbox.UninstallEntry("MELTANO ONE")["DisplayVersion"]);
                 Assert.Contains("Manifest doesn't exist", sandbox.Log);
             }
-        }
-
-        private static string RootUpdater(Sandbox sandbox)
-        {
-            return Path.Combine(sandbox.InstallRoot, "updater.exe");
         }
 
         private static Sandbox Installed(string version)
