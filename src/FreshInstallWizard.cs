@@ -100,7 +100,8 @@ namespace Updater
 					}
 
 					// No need to continue with remaining prereq installations since the current prereq failed to install
-					if (exitCode != 0)
+					// (3010 is success with a reboot required)
+					if (exitCode != 0 && exitCode != 3010)
 					{
 						LastError = MessageCode.PreRequisiteInstallFail;
 						SetState(WizardState.Error);
@@ -145,7 +146,7 @@ namespace Updater
 			};
 
 			process.Start();
-			SetParent(process.Handle, Form.Handle);
+			SetParent(process.MainWindowHandle, Form.Handle);
 			process.WaitForExit();
 			var exitCode = process.ExitCode;
 			process.Close();
@@ -246,7 +247,7 @@ namespace Updater
 			bool isUiUpdate = false, isLiteInstall = false;
 			UpdateController app = new UpdateController(manifestFile, e.ManifestLocation, true, true, _installationProgress, _remoteStatus, isUiUpdate, isLiteInstall);
 
-			if (app.Run(_sessionToken, _tsaIdentity, _expiryDateTime) == 0)
+			if (e.Success && app.Run(_sessionToken, _tsaIdentity, _expiryDateTime) == 0)
 			{
 				SetState(WizardState.Success);
 			}
@@ -337,6 +338,10 @@ namespace Updater
 				{
 					LastError = MessageCode.UnknownError;
 					SetState(WizardState.Error);
+				}
+				else
+				{
+					SetState(WizardState.Success);
 				}
 			}
 			else

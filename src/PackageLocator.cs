@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 using Updater.Log;
 using Updater.Remoting;
 using Updater.Shell;
@@ -441,8 +442,9 @@ namespace Updater
         }
 
         /// <summary>
-        /// Asks the server for the assigned package. Returns whether the server offered one, even
-        /// if the download then failed; in that case _newPackageManifest keeps its earlier value.
+        /// Asks the server for the assigned package. Returns whether the server offered one and,
+        /// unless it is a legacy ClickOnce URL, its download succeeded; when the download fails,
+        /// _newPackageManifest keeps its earlier value.
         /// </summary>
         private bool ResolveAndDownloadWebInstallation(ref string initialManifestLocation)
         {
@@ -453,11 +455,9 @@ namespace Updater
 
             PackageLocationInformation info = service.CheckServerForInstallPackage();
 
+            bool found = info.Available;
             if (info.Available)
             {
-                bool found = true;
-                SendCheckingForUpdateComplete(found, info.Url);
-
                 // download server install
                 PackageDownloader downloader = new PackageDownloader(_progress, _remoteStatus);
 
@@ -469,18 +469,20 @@ namespace Updater
                 else
                 {
                     initialManifestLocation = info.Url;
-                    if (downloader.Download(info.Url, info.AssignedVersion, info.MaximumBytesPerSecond))
+                    found = downloader.Download(info.Url, info.AssignedVersion, info.MaximumBytesPerSecond);
+                    if (found)
                     {
                         _newPackageManifest = downloader.PackageManifest;
                     }
                 }
+                SendCheckingForUpdateComplete(found, info.Url);
 
                 Logger.Info("PackageLocater : Found server Install _newPackageManifest={0}", _newPackageManifest);
 
 
             }
 
-            return info.Available;
+            return found;
         }
 
         /// <summary>
@@ -509,7 +511,7 @@ namespace Updater
 
                 versionString = versionString.Replace('.', '_');
 
-                if (Path.GetFileName(rootDirectory).Contains(versionString))
+                if (ContainsVersion(Path.GetFileName(rootDirectory), versionString))
                 {
                     Logger.Info("Found version {0} at {1}.", _version, rootDirectory);
 
@@ -522,9 +524,9 @@ namespace Updater
                 {
                     var parentDir = Path.GetDirectoryName(file);
 
-                    // The match is a substring of the full path, so "6_3_0_1" also matches a
-                    // folder for "6_3_0_12".
-                    if(parentDir!=null && parentDir.Contains(versionString))
+                    // The version must stand whole in the path, so "6_3_0_1" does not match a
+                    // folder for "6_3_0_12", nor "6_3_0" one for "6_3_0_12".
+                    if(parentDir!=null && ContainsVersion(parentDir, versionString))
                     {
                         Logger.Info("Found version {0} at {1}.", _version, parentDir);
 
@@ -540,6 +542,15 @@ namespace Updater
             }
 
             return string.Empty;
+        }
+
+        /// <summary>
+        /// True when path holds the version string with no further digit or version part
+        /// around it.
+        /// </summary>
+        private static bool ContainsVersion(string path, string versionString)
+        {
+            return Regex.IsMatch(path, "(?<![0-9])" + Regex.Escape(versionString) + "(?![0-9]|_[0-9])");
         }
 
         private bool CopyPackageToLocalDrive(string remotePackageLocation)

@@ -68,9 +68,10 @@ namespace Updater
                     Logger.Error(ex, "Failed to set default security protocol to Tls 1.2");
                 }
 
-                program.Run(args, commandLineSwitches);
+                int result = program.Run(args, commandLineSwitches);
 
                 Logger.Info("Complete");
+                return result;
             }
             catch (Exception e)
             {
@@ -79,8 +80,6 @@ namespace Updater
                 Logger.Error(e, "Exception in Program.Main");
                 return -1;
             }
-
-            return 0;
         }
 
         static void Application_ThreadException(object sender, ThreadExceptionEventArgs e)
@@ -107,9 +106,13 @@ namespace Updater
                     {
                         return loaded;
                     }
-                    // Array.Find returns null when no resource matches, so
-                    // GetManifestResourceStream gets a null name.
+                    // Array.Find returns null when no resource matches: the assembly is not
+                    // embedded (a satellite or serializer assembly), so the runtime goes on without it.
                     String resource = Array.Find(GetType().Assembly.GetManifestResourceNames(), element => element.EndsWith(resourceName));
+                    if (resource == null)
+                    {
+                        return null;
+                    }
 
                     using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resource))
                     {

@@ -92,6 +92,10 @@ namespace Updater
                         }
                     }
                 }
+                foreach (Process process in processes)
+                {
+                    process.Dispose();
+                }
                 _installationProgress.PercentCompleteChanged(20);
 
                 _installationProgress.UpdateOverallStatus(20, "Uninstall", "Shortcuts");
@@ -355,11 +359,9 @@ namespace Updater
                     if (isTOUpgrade)
                     {
                         var startMenuTO = programDirectory;
-                        // This branch only proceeds when the Start Menu Programs folder has no
-                        // files or subfolders. The file loop inside therefore never finds anything
-                        // to delete.
-                        if (Directory.Exists(startMenuTO) && Directory.GetDirectories(startMenuTO).Length == 0 &&
-                            Directory.GetFiles(startMenuTO).Length == 0)
+                        // From 6.2 the product's shortcuts lie directly in the Start Menu Programs
+                        // folder: they are deleted, and that system folder itself stays.
+                        if (Directory.Exists(startMenuTO))
                         {
                             var startMenuFiles = Directory.GetFiles(startMenuTO);
                             foreach (var shortCutFile in startMenuFiles)
@@ -370,8 +372,6 @@ namespace Updater
                                     File.Delete(shortCutFile);
                                 }
                             }
-                            Logger.Info("Deleting Start Menu Program -Minerex ONE file - " + startMenuTO);
-                            Directory.Delete(startMenuTO, false);
                         }
                     }
                     else
@@ -407,8 +407,8 @@ namespace Updater
             {
                 if (!subdir.EndsWith(excludedDirectory, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    // Recursion runs first so nested excluded folders are spared before the parent
-                    // subdirectory is handled.
+                    // Recursion runs first so nested excluded folders are spared, and a parent
+                    // that still holds one is kept.
                     DeleteDirectory(subdir, excludedDirectory);
                     //Delete log files inside logs directory
                     if (subdir.EndsWith("\\Logs"))
@@ -421,7 +421,7 @@ namespace Updater
 
                         }
                     }
-                    else
+                    else if (Directory.GetDirectories(subdir).Length == 0)
                     {
                         Logger.Info("Deleting MinerexOne sub directory - " + subdir);
                         Directory.Delete(subdir, true);

@@ -28,11 +28,10 @@ namespace Updater.Remoting
                 _pipeName = pipeName;
                 Logger.Info("Opening pipe {0} for remote status connection", _pipeName);
                 NetNamedPipeBinding binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
+                // Set before the channel is created, which takes the binding's timeouts.
+                binding.ReceiveTimeout = TimeSpan.MaxValue;
                 var address = new EndpointAddress(_pipeName);
                 _channel = ChannelFactory<IApplicationUpdaterStatusService>.CreateChannel(binding, address);
-                // This timeout is set after the channel is created, so it may not apply to the
-                // channel already made.
-                binding.ReceiveTimeout = TimeSpan.MaxValue;
                 _pipeOpen = true;
                 return true;
             }

@@ -6,10 +6,12 @@ namespace Updater.Utility
     {
         public PackageDownloadCompleteEventArgs(bool success, string manifestFile, string manifestLocation)
         {
+            Success = success;
             ManifestFile = manifestFile;
             ManifestLocation = manifestLocation;
         }
 
+        public bool Success { get; private set; }
         public string ManifestFile { get; private set; }
         public string ManifestLocation { get; private set; }
     }

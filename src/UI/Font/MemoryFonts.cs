@@ -30,10 +30,9 @@ namespace Updater.UI.Font
             System.Runtime.InteropServices.Marshal.Copy(fontResource, 0, pointer, fontResource.Length);
             AddFontMemResourceEx(pointer, (uint) fontResource.Length, IntPtr.Zero, ref x);
             // PrivateFontCollection only lists families loaded here; each call appends, so GetFont
-            // indexes follow the order fonts were added.
+            // indexes follow the order fonts were added. The collection reads the font from this
+            // memory for as long as it lives, so the memory is not freed.
             pfc.AddMemoryFont(pointer, fontResource.Length);
-            Marshal.FreeCoTaskMem(pointer);
-            pointer = IntPtr.Zero;
         }
 
         /// <summary>
