@@ -490,9 +490,9 @@ namespace Updater.Shell
         public static string InstallationRootDirectory(string appName)
         {
             //this is the absolute installation root, the parent of the "current" folder
-            string currentInstallDir = CurrentInstallDirectory(appName);
             try
             {
+                string currentInstallDir = CurrentInstallDirectory(appName);
                 // The trailing backslash makes GetParent return the install folder itself, so
                 // Parent is one level up. For example, "C:\Apps\P\current" becomes
                 // "C:\Apps\P\current\", and the result is "C:\Apps\P". Without the backslash it
@@ -543,16 +543,18 @@ namespace Updater.Shell
                 {
                     foreach (string subkey_name in key.GetSubKeyNames())
                     {
-                        RegistryKey subkey = key.OpenSubKey(subkey_name);
-                        // Takes the first subkey, in enumeration order, whose name contains either
-                        // product name. The ordinal, case-sensitive substring match also catches
-                        // the "-QA" entries. If both a legacy and a current entry exist, which one
-                        // is returned depends on that order.
-                        if (subkey_name.Contains("MELTANO ONE") || subkey_name.Contains("MinerexONE"))
+                        using (RegistryKey subkey = key.OpenSubKey(subkey_name))
                         {
-                            version = (string)subkey.GetValue("DisplayVersion");
-                            Installlocation = (string)subkey.GetValue("InstallLocation");
-                            break;
+                            // Takes the first subkey, in enumeration order, whose name contains either
+                            // product name. The ordinal, case-sensitive substring match also catches
+                            // the "-QA" entries. If both a legacy and a current entry exist, which one
+                            // is returned depends on that order.
+                            if (subkey_name.Contains("MELTANO ONE") || subkey_name.Contains("MinerexONE"))
+                            {
+                                version = (string)subkey.GetValue("DisplayVersion");
+                                Installlocation = (string)subkey.GetValue("InstallLocation");
+                                break;
+                            }
                         }
                     }
                 }
@@ -578,14 +580,16 @@ namespace Updater.Shell
                 {
                     foreach (string subkey_name in key.GetSubKeyNames())
                     {
-                        RegistryKey subkey = key.OpenSubKey(subkey_name);
-                        // Same matching rule as getInstalledVersion, so the first matching entry
-                        // supplies both version and DisplayName.
-                        if (subkey_name.Contains("MELTANO ONE") || subkey_name.Contains("MinerexONE"))
+                        using (RegistryKey subkey = key.OpenSubKey(subkey_name))
                         {
-                            version = (string)subkey.GetValue("DisplayVersion");
-                            DisplayName = (string)subkey.GetValue("DisplayName");
-                            break;
+                            // Same matching rule as getInstalledVersion, so the first matching entry
+                            // supplies both version and DisplayName.
+                            if (subkey_name.Contains("MELTANO ONE") || subkey_name.Contains("MinerexONE"))
+                            {
+                                version = (string)subkey.GetValue("DisplayVersion");
+                                DisplayName = (string)subkey.GetValue("DisplayName");
+                                break;
+                            }
                         }
                     }
                 }

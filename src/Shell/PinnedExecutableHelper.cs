@@ -408,12 +408,12 @@ namespace Updater.Shell
                 shortcut.Dispose();
                 try
                 {
-                    Logger.Info("UpdateLink: New target doesn't exist, deleting old shortcut: '{0}'", oldShortcutPath);
-                    File.Delete(oldShortcutPath);
+                    Logger.Info("UpdateLink: New target doesn't exist, deleting old shortcut: '{0}'", shortcut.ShortCutFile);
+                    File.Delete(shortcut.ShortCutFile);
                 }
                 catch (Exception ex)
                 {
-                    Logger.Warn(ex, "UpdateLink: failed deleting old shortcut: '{0}'", oldShortcutPath);
+                    Logger.Warn(ex, "UpdateLink: failed deleting old shortcut: '{0}'", shortcut.ShortCutFile);
                 }
                 return;
             }

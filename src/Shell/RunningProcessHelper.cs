@@ -22,18 +22,24 @@ namespace Updater.Shell
 
             // A missing folder yields an empty list rather than an error. Processes whose main
             // module cannot be read are skipped silently.
+            string folder = directory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
             foreach (Process p in GetProcessesForSession())
             {
                 try
                 {
-                    // The match is a case-insensitive prefix test, so a folder path with no
-                    // trailing separator also matches sibling folders that share the prefix.
-                    if (p.MainModule.FileName.StartsWith(directory, StringComparison.OrdinalIgnoreCase))
+                    // The match is a case-insensitive prefix test on the folder with its
+                    // separator, so sibling folders that share the prefix do not match.
+                    if (p.MainModule.FileName.StartsWith(folder, StringComparison.OrdinalIgnoreCase))
                         foundProcesses.Add(p);
                 }
                 catch (Exception)
                 {
                     continue;
+                }
+                finally
+                {
+                    if (!foundProcesses.Contains(p))
+                        p.Dispose();
                 }
             }
 
@@ -44,10 +50,16 @@ namespace Updater.Shell
         {
             // Filtering by the current session leaves out processes that other signed-in users run
             // from the same folder.
-            Process myProcess = Process.GetCurrentProcess();
-            int sessionId = myProcess.SessionId;
+            int sessionId;
+            using (Process myProcess = Process.GetCurrentProcess())
+            {
+                sessionId = myProcess.SessionId;
+            }
 
-            return new List<Process>(Process.GetProcesses()).Where(p => p.SessionId == sessionId).ToList();
+            List<Process> processes = new List<Process>(Process.GetProcesses());
+            List<Process> sessionProcesses = processes.Where(p => p.SessionId == sessionId).ToList();
+            processes.Except(sessionProcesses).ToList().ForEach(p => p.Dispose());
+            return sessionProcesses;
         }
     }
 }

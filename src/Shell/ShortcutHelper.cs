@@ -17,7 +17,7 @@ namespace Updater.Shell
         public static string ToFriendlyString(this ShortcutLocation location)
         {
             var result = new StringBuilder();
-            if ((location & ShortcutLocation.StartMenu) == 0)
+            if ((location & ShortcutLocation.StartMenu) == ShortcutLocation.StartMenu)
                 result.Append("StartMenu ");
 
             if ((location & ShortcutLocation.Desktop) == ShortcutLocation.Desktop)
@@ -126,9 +126,9 @@ namespace Updater.Shell
                     if (File.Exists(icoFile))
                         icon = icoFile;
                 }
-                // The null-coalescing operator only falls back to the executable for a null icon.
-                // The empty string passed by CreateShortcut is kept as it is.
-                string linkIcon = icon ?? executable;
+                // Falls back to the executable for a null icon or the empty string passed by
+                // CreateShortcut.
+                string linkIcon = String.IsNullOrEmpty(icon) ? executable : icon;
                 ShellLink link = new ShellLink()
                 {
                     Target = exeName,
@@ -197,9 +197,9 @@ namespace Updater.Shell
                             // The link name is taken from each existing file unless it carries one
                             // of the listed product names, in which case the current product name
                             // is kept.
-                            linkTargetProductName = getLinkTargetName(shortcut.ShortCutFile, linkTargetProductName);
+                            string shortcutProductName = getLinkTargetName(shortcut.ShortCutFile, linkTargetProductName);
                             targetExists = prevDirExists;
-                            PreserveShortcutOnUpgrade(targetExists, exeName, prevShortcutDirectory, linkTargetProductName, shortcut.ShortCutFile, newShortcutTarget, targetFileFound, version, location);
+                            PreserveShortcutOnUpgrade(targetExists, exeName, prevShortcutDirectory, shortcutProductName, shortcut.ShortCutFile, newShortcutTarget, targetFileFound, version, location);
                         }
                     }
                 }
@@ -212,8 +212,8 @@ namespace Updater.Shell
                     {
                         if (PinnedExecutableHelper.IsValidLnkTarget(shortcut))
                         {
-                            linkTargetProductName = getLinkTargetName(shortcut.ShortCutFile, linkTargetProductName);
-                            PreserveShortcutOnUpgrade(targetExists, exeName, newShortcutDirectory, linkTargetProductName, shortcut.ShortCutFile, newShortcutTarget, targetFileFound, version, location);
+                            string shortcutProductName = getLinkTargetName(shortcut.ShortCutFile, linkTargetProductName);
+                            PreserveShortcutOnUpgrade(targetExists, exeName, newShortcutDirectory, shortcutProductName, shortcut.ShortCutFile, newShortcutTarget, targetFileFound, version, location);
                         }
                     }
                 }
@@ -227,14 +227,14 @@ namespace Updater.Shell
                 {
                     if (PinnedExecutableHelper.IsValidLnkTarget(shortcut))
                     {
-                        linkTargetProductName = getLinkTargetName(shortcut.ShortCutFile, linkTargetProductName);
-                        Logger.Info("Executing IsShortcutFileExist() for target {0} at location {0}.", linkTargetProductName, location.ToString());
+                        string shortcutProductName = getLinkTargetName(shortcut.ShortCutFile, linkTargetProductName);
+                        Logger.Info("Executing IsShortcutFileExist() for target {0} at location {0}.", shortcutProductName, location.ToString());
                         if (targetExists)
-                            PreserveShortcutOnUpgrade(targetExists, exeName, newShortcutDirectory, linkTargetProductName, shortcut.ShortCutFile, prevShortcutTarget, targetFileFound, version, location);
+                            PreserveShortcutOnUpgrade(targetExists, exeName, newShortcutDirectory, shortcutProductName, shortcut.ShortCutFile, prevShortcutTarget, targetFileFound, version, location);
                         else
                         {
                             Logger.Info("Executing PreserveShortcutOnUpgrade() for location{0}.", location.ToString());
-                            PreserveShortcutOnUpgrade(targetExists, exeName, prevShortcutDirectory, linkTargetProductName, prevShortcutTarget, prevShortcutTarget, targetFileFound, version, location);
+                            PreserveShortcutOnUpgrade(targetExists, exeName, prevShortcutDirectory, shortcutProductName, prevShortcutTarget, prevShortcutTarget, targetFileFound, version, location);
                         }
                     }
                 }
@@ -493,6 +493,9 @@ namespace Updater.Shell
         /// </summary>
         private static void RemoveShortcuts(string locationRootDirectory, IList<string> executables)
         {
+            // A layout's folder that was never made holds no links.
+            if (!Directory.Exists(locationRootDirectory))
+                return;
             foreach (string shortcutFile in Directory.GetFiles(locationRootDirectory, "*.lnk"))
             {
                 try
