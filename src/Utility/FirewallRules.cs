@@ -55,7 +55,10 @@ namespace Updater.Utility
                     // The process is not awaited and its exit code is not read, so a netsh failure
                     // is never seen; only a failure to start is caught, and that stops the loop
                     // for the remaining rules.
-                    new Process { StartInfo = procStartInfo }.Start();
+                    using (var process = new Process { StartInfo = procStartInfo })
+                    {
+                        process.Start();
+                    }
                 }
             }
             catch (Exception ex)
@@ -102,7 +105,10 @@ namespace Updater.Utility
                     }
 
                     Logger.Info("RegisterFirewallRules starting process: netsh arguments " + args );
-                    new Process { StartInfo = procStartInfo }.Start();
+                    using (var process = new Process { StartInfo = procStartInfo })
+                    {
+                        process.Start();
+                    }
                 }
             }
             catch (Exception ex)

@@ -245,13 +245,21 @@ namespace Updater.Utility
                 _totalDownloadedBytes = 0;
                 Logger.Info("Download base package {0} from {1} to {2}.", installationManifest.BasePackage.Codebase, packageManifestPath, packageDirectory);
 
-                DownloadFile(packageManifestPath, packageDirectory, installationManifest.BasePackage.Codebase, installationManifest.BasePackage.Size, version);
+                if (!DownloadFile(packageManifestPath, packageDirectory, installationManifest.BasePackage.Codebase, installationManifest.BasePackage.Size, version))
+                {
+                    Logger.Error("Failed to download base package {0} from {1} to {2}.", installationManifest.BasePackage.Codebase, packageManifestPath, packageDirectory);
+                    return false;
+                }
                 Logger.Info("Downloaded base package size is {0}", installationManifest.BasePackage.Size);
 
                 if (installationManifest.Description.HasBrandPackage)
                 {
                     Logger.Info("Download brand package {0} from {1} to {2}.", installationManifest.BrandPackage.Codebase, packageManifestPath, packageDirectory);
-                    DownloadFile(packageManifestPath, packageDirectory, installationManifest.BrandPackage.Codebase, installationManifest.BrandPackage.Size, version);
+                    if (!DownloadFile(packageManifestPath, packageDirectory, installationManifest.BrandPackage.Codebase, installationManifest.BrandPackage.Size, version))
+                    {
+                        Logger.Error("Failed to download brand package {0} from {1} to {2}.", installationManifest.BrandPackage.Codebase, packageManifestPath, packageDirectory);
+                        return false;
+                    }
                     Logger.Info("Downloaded brand package size is {0}", installationManifest.BrandPackage.Size);
                 }
 
@@ -369,13 +377,13 @@ namespace Updater.Utility
                             if (iCounter > 5)
                             {
                                 Logger.Error(ex, "Maximum retry attempts exceeded, breaking out of the download loop.");
-                                break;
+                                return false;
                             }
                             else
                             {
                                 Logger.Error(ex, "Error while reading the bytes. ex.Message '{0}'. The download counter is {1}.", ex.Message, iCounter);
                                 Thread.Sleep(3000);
-                                InitRemoteFileStream(remoteFilename, _totalDownloadedBytes, ref response, ref remoteStream, ref totalSize);
+                                InitRemoteFileStream(remoteFilename, bytesProcessed, ref response, ref remoteStream, ref totalSize);
                                 continue;
                             }
                         }
@@ -467,7 +475,8 @@ namespace Updater.Utility
                     localStream.Close();
                 }
             }
-            return true;
+            // No stream was opened (for example, no valid URI), so nothing was downloaded.
+            return remoteStream != null;
         }
 
         private void InitRemoteFileStream(string remoteFilename, long bytesProcessed, ref WebResponse response, ref Stream remoteStream, ref long totalSize)
@@ -612,7 +621,7 @@ namespace Updater.Utility
                             string updatedCookieString = cookieString.Replace(';', ',');
                             Log.Logger.Info("GetUriCookieContainer::GetUriCookieContainer Updated length {0}", updatedCookieString.Length);
                             cookies.SetCookies(uri, updatedCookieString);
-                            return null;
+                            return cookies;
                         }
                     }
                     catch (CookieException ex)

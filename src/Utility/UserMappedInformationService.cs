@@ -85,8 +85,19 @@ namespace Updater.Utility
             // called on the same delegate that began the call.
             AsyncDownloadCaller action = ((AsyncDownloadCaller) ((System.Runtime.Remoting.Messaging.AsyncResult) asyncResult).AsyncDelegate);
 
-            // Get results from CheckServerForInstallPackage.
-            PackageLocationInformation results = action.EndInvoke(asyncResult);
+            // Get results from CheckServerForInstallPackage. A response that does not parse
+            // completes the call as failed.
+            PackageLocationInformation results = null;
+            bool success = true;
+            try
+            {
+                results = action.EndInvoke(asyncResult);
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex, "Exception in CheckServerForInstallPackage");
+                success = false;
+            }
 
             // Raise the CheckServerForInstallPackageComplete event.
             EventHandler<UserMappedInformationCompleteEventArgs> copyEventHandler = CheckServerForInstallPackageComplete;
@@ -95,10 +106,10 @@ namespace Updater.Utility
             // the call cannot cause a null invoke.
             if (copyEventHandler != null)
             {
-                // Success is always passed as true; a failed request still completes with
-                // available false and the exception text as the message.
+                // A failed request still completes with success, available false and the
+                // exception text as the message.
                 UserMappedInformationCompleteEventArgs args =
-                    new UserMappedInformationCompleteEventArgs(true, results);
+                    new UserMappedInformationCompleteEventArgs(success, results);
 
                 copyEventHandler.Invoke(this, args);
             }
@@ -151,9 +162,8 @@ namespace Updater.Utility
                     client.Headers.Add(HttpRequestHeader.Cookie, cookie);
                     
                     var bytes = client.DownloadData(url);
-                    // Encoding.Default is the machine's ANSI code page, so non-ASCII text in the
-                    // response depends on the local system settings.
-                    var response = Encoding.Default.GetString(bytes);
+                    // The response is UTF-8 XML; a byte-order mark is taken off.
+                    var response = new StreamReader(new MemoryStream(bytes), Encoding.UTF8, true).ReadToEnd();
 
                     // Header logging is diagnostic only; a failure here must not abort parsing of
                     // the body.
@@ -285,6 +295,7 @@ namespace Updater.Utility
                 if (!_throttleConfig.enable)
                 {
                     Logger.Info("SetMaximumBytesPerSecond. No Throttling. _throttle.enable {0}", _throttleConfig.enable.ToString());
+                    _maximumBytesPerSecond = 0;
                     return;
                 }
 
@@ -297,6 +308,7 @@ namespace Updater.Utility
                     {
                         // Override all throttling. It's weekend.
                         Logger.Info("SetMaximumBytesPerSecond. No Throttling. It's weeekend - {0}. ", DateTime.Now.DayOfWeek);
+                        _maximumBytesPerSecond = 0;
                         return;
                     }
                 }

@@ -24,6 +24,7 @@ namespace Updater.Utility
         /// <returns>A CoreWebView2Environment instance</returns>
         public static async Task<CoreWebView2Environment> GetOrCreateEnvironmentAsync()
         {
+            Task<CoreWebView2Environment> existingTask = null;
             try
             {
                 // Return cached environment if available
@@ -34,7 +35,6 @@ namespace Updater.Utility
                 }
 
                 // Check if initialization is already in progress
-                Task<CoreWebView2Environment> existingTask;
                 lock (_lock)
                 {
                     // The task is read under the lock but awaited outside it, since awaiting
@@ -91,9 +91,12 @@ namespace Updater.Utility
                 // Reset initialization task on failure so we can retry
                 lock (_lock)
                 {
-                    // Clearing the task lets the next call retry; callers already awaiting the
-                    // failed task still receive its exception.
-                    _initializationTask = null;
+                    // Clearing the failed task lets the next call retry; callers already awaiting
+                    // it still receive its exception. A newer task started by a retry is kept.
+                    if (_initializationTask == existingTask)
+                    {
+                        _initializationTask = null;
+                    }
                 }
                 
                 throw;
