@@ -128,6 +128,8 @@ class Handler(BaseHTTPRequestHandler):
         if entry is None:
             return answer(False, 1, "Session is not valid")
         version, brand = entry.get("version") or "", entry.get("brand") or ""
+        if entry.get("page"):  # text where the answer should be, as from a maintenance page
+            return self.send(200, entry["page"], "text/plain; charset=utf-8")
         if entry.get("blocked"):
             return answer(False, 5, "User is blocked from server install", version=version)
         if entry.get("url"):

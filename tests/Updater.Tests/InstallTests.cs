@@ -54,6 +54,20 @@ namespace Updater.Tests
         }
 
         [Fact]
+        public void AnInstallInAnotherLanguageCompletes()
+        {
+            using (var sandbox = new Sandbox())
+            {
+                // The runtime looks for resources of that language, which are not embedded.
+                sandbox.Variables["LANG"] = "de_DE.UTF-8";
+                sandbox.InstallSample("6.3.0.12");
+
+                Assert.NotNull(sandbox.RegistryKey(@"SOFTWARE\Classes\MELTANO-ONE-launcher\shell\open\command"));
+                Assert.True(File.Exists(Path.Combine(sandbox.VersionFolder("6.3.0.12"), "InstallationDate.txt")));
+            }
+        }
+
+        [Fact]
         public void AMissingPackageInstallsNothing()
         {
             using (var sandbox = new Sandbox())

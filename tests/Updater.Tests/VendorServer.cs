@@ -17,13 +17,14 @@ namespace Updater.Tests
         public static readonly string Root = Environment.GetEnvironmentVariable("VENDOR_STANDIN_ROOT") ?? "/tmp/vendor-standin";
 
         /// <summary>
-        /// With url, the server assigns that release instead of one from its packages folder.
+        /// With url, the server assigns that release instead of one from its packages folder;
+        /// with page, the package locator answers that text instead.
         /// </summary>
-        public static void SetUsers(string signIn, string version, bool blocked, string url = "")
+        public static void SetUsers(string signIn, string version, bool blocked, string url = "", string page = "")
         {
             File.WriteAllText(Path.Combine(Root, "users.json"), string.Format(
-                "{{\"signin\": \"{0}\", \"users\": {{\"{0}\": {{\"version\": \"{1}\", \"blocked\": {2}, \"url\": \"{3}\"}}}}}}",
-                signIn, version, blocked ? "true" : "false", url));
+                "{{\"signin\": \"{0}\", \"users\": {{\"{0}\": {{\"version\": \"{1}\", \"blocked\": {2}, \"url\": \"{3}\", \"page\": \"{4}\"}}}}}}",
+                signIn, version, blocked ? "true" : "false", url, page));
         }
 
         public static void Publish(string version)

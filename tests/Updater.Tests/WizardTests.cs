@@ -46,6 +46,19 @@ namespace Updater.Tests
         }
 
         [Fact]
+        public void ALocatorPageThatIsNotAnAnswerGetsTheErrorView()
+        {
+            VendorServer.SetUsers("alice", "6.3.0.30", false, page: "Down for maintenance");
+            using (var sandbox = new Sandbox())
+            {
+                string log = RunUntil(sandbox, Sandbox.UpdaterExe, "showing Error");
+
+                Assert.Contains("showing Error CouldNotRetrievePackageInformation", log);
+                Assert.False(Directory.Exists(sandbox.InstallRoot));
+            }
+        }
+
+        [Fact]
         public void MissingPrerequisitesStopTheInstall()
         {
             SetPrerequisites();
