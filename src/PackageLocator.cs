@@ -341,7 +341,8 @@ namespace Updater
 
             var directoryName = FileHelper.FindDirectory(applicationFilesDir, versionDano, true);
 
-            if (String.IsNullOrEmpty(directoryName))
+            // A folder that only contains the version as part of another build's is not it.
+            if (String.IsNullOrEmpty(directoryName) || !ContainsVersion(Path.GetFileName(directoryName), versionDano))
             {
                 Logger.Info("Directory {0} not found", versionDano);
                 return false;
