@@ -266,7 +266,7 @@ namespace Updater
                 // an explicit update location was given.
                 if (_version >= new Version(6, 3) && !_hasUdwUpdateLocation)
                 {
-                    updateLocation = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"MELTANO Wealth\Install\Packages");
+                    updateLocation = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Constants.latestLocalPackageDir);
                 }
             }
 
@@ -325,7 +325,7 @@ namespace Updater
 
             Logger.Info("Searching for old hybrid installer files in {0}", projectDir);
 
-            var applicationFilesDir = FileHelper.FindDirectory(projectDir, "Application Files", false);
+            var applicationFilesDir = FileHelper.FindDirectory(projectDir, Constants.ApplicationFiles, false);
 
             if (String.IsNullOrEmpty(applicationFilesDir))
             {
@@ -373,13 +373,13 @@ namespace Updater
             // fallback to default locations
             if (!Directory.Exists(directory))
             {
-                directory = FindReleaseInDirectory(@"C:\ProgramData\MELTANO Wealth Install");
+                directory = FindReleaseInDirectory(Constants.LatestHybridInstallDir);
                 if (!Directory.Exists(directory))
                 {
-                    directory = FindReleaseInDirectory(@"C:\ProgramData\T1SmartInstall");
+                    directory = FindReleaseInDirectory(Constants.T1SmartInstallDir);
                     if (!Directory.Exists(directory))
                     {
-                        directory = FindReleaseInDirectory(@"C:\ProgramData\TRSmartInstall");
+                        directory = FindReleaseInDirectory(Constants.TRSmartInstallDir);
                     }
                 }
             }

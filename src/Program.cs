@@ -45,9 +45,9 @@ namespace Updater
 
                 // The log goes under the per-user data folder, so each Windows user has its own
                 // installation log.
-                string logFilePath = Path.Combine(projectDataDir, @"MELTANO Wealth\Data\Framework\Logs\Install");
+                string logFilePath = Path.Combine(projectDataDir, Constants.InstallLogDirectory);
 
-                Logger.Initialize(logFilePath, "installation.log", commandLineSwitches);
+                Logger.Initialize(logFilePath, Constants.LogFile, commandLineSwitches);
 
                 // Extracted before any UI is built, since forms may host WebView2 and need its
                 // native loader on disk.
@@ -474,8 +474,8 @@ namespace Updater
         {
             try
             {
-                bool t1someVersionrunning = Process.GetProcessesByName("Minerex One 5.0").Length > 0;
-                bool brandNameT1SomeVersionrunning = Process.GetProcessesByName("MELTANO ONE").Length > 0;
+                bool t1someVersionrunning = Process.GetProcessesByName(Constants.MinerexProcessName).Length > 0;
+                bool brandNameT1SomeVersionrunning = Process.GetProcessesByName(Constants.MeltanoProcessName).Length > 0;
 
                 // Non-short-circuit OR; both process lookups have already run anyway.
                 if (t1someVersionrunning | brandNameT1SomeVersionrunning)
@@ -483,20 +483,20 @@ namespace Updater
                     if (_commandLineSwitches.BrandName == "BRIBENO")
                     {
                         Logger.Info("Another instance of SmartStation is running");
-                        MessageBox.Show("An instance of SmartStation is currently running.\nPlease close the instance of SmartStation, and try launching the installation again.", @"SmartStation is running",
+                        MessageBox.Show(Constants.SSRunningNotificationMessage, Constants.SSRunningNotificationCaption,
                                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
 
                     }
                     else if (t1someVersionrunning)
                     {
                         Logger.Info("Another instance of Minerex ONE is running");
-                        MessageBox.Show("An instance of Minerex ONE is currently running.\nPlease close the instance of Minerex ONE, and try launching the installation again.", @"Minerex ONE is running",
+                        MessageBox.Show(Constants.T1RunningNotificationMessage, Constants.T1RunningNotificationCaption,
                                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     }
                     else
                     {
                         Logger.Info("Another instance of MELTANO T1 is running");
-                        MessageBox.Show("An instance of MELTANO T1 is currently running.\nPlease close the instance of MELTANO T1, and try launching the installation again.", @"MELTANO T1 is running",
+                        MessageBox.Show(Constants.MeltanoRunningNotificationMessage, Constants.MeltanoRunningNotificationCaption,
                                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     }
                     Application.Exit();

@@ -146,7 +146,7 @@ namespace Updater
                 // deleting files therefore still leaves the product gone from the installed
                 // programs list.
                 AddRemoveProgramHelper.RemoveUninstallerRegistryEntry(_productName);
-                AddRemoveProgramHelper.SafeDeleteProtocolHandleRegKey("SOFTWARE\\Classes", "SOFTWARE\\Classes\\MELTANO-ONE-launcher");
+                AddRemoveProgramHelper.SafeDeleteProtocolHandleRegKey(Constants.ProtocolHandleKeyRoot, Constants.ProtocolHandleKeyName);
 
                 //Step 3: Delete installation directory and it's content.
                 //Directory one level up installDirectory should be deleted because it belongs to certain version.
@@ -163,7 +163,7 @@ namespace Updater
 
                         _installationProgress.UpdateOverallStatus(50, "Uninstall", "Directories");
 
-                        Logger.Info("Looking for directores that start with {0} or {1} to delete.", product, "Packages");
+                        Logger.Info("Looking for directores that start with {0} or {1} to delete.", product, Constants.PackageDirectory);
                         foreach (var directory in directories)
                         {
                             var dirName = Path.GetFileName(directory);
@@ -176,7 +176,7 @@ namespace Updater
                                 Logger.Info("Deleting {0}.", directory);
                                 FileHelper.DeleteDirectory(directory);
                             }
-                            else if (dirName.ToLower().StartsWith("Packages".ToLower()))
+                            else if (dirName.ToLower().StartsWith(Constants.PackageDirectory.ToLower()))
                             {
                                 Logger.Info("Deleting {0}.", directory);
                                 FileHelper.DeleteDirectory(directory);
@@ -218,7 +218,7 @@ namespace Updater
                 string roamingAppData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 
                 //Get all the directories from System Ent.
-                string minerexCalleriaLocalDirectory = Path.Combine(localAppData, "Minerex Calleria");
+                string minerexCalleriaLocalDirectory = Path.Combine(localAppData, Constants.MinerexCalleriaDirectoryNameBefore6Dot2);
                 string[] localDirs = Directory.Exists(minerexCalleriaLocalDirectory)
                     ? Directory.GetDirectories(minerexCalleriaLocalDirectory)
                     : new string[0];
@@ -253,7 +253,7 @@ namespace Updater
                         // The main product folder is cleared selectively so its "Install" subtree
                         // survives. Every other matched folder is deleted recursively. This
                         // EndsWith check is case-sensitive, unlike the filter above.
-                        if (directory.EndsWith("Minerex ONE 5.0") || directory.EndsWith("Minerex ONE"))
+                        if (directory.EndsWith(Constants.MinerexOneDirectoryNameBefore6Dot2) || directory.EndsWith(Constants.MinerexOneDirectoryNameAfter6Dot2))
                         {
                             DeleteDirectory(directory, "Install");
                         }
@@ -291,7 +291,7 @@ namespace Updater
 
 
                 //Delete rdc -local App data
-                var rdcDirectory = Path.Combine(localAppData,"RDC");
+                var rdcDirectory = Path.Combine(localAppData, Constants.RDCDirectoryName);
                 if (Directory.Exists(rdcDirectory))
                 {
                     Logger.Info("Deleting rdcdirectory - "+rdcDirectory);
@@ -300,13 +300,13 @@ namespace Updater
 
                 //Delete roaming - minerex one and minerex one bralero
                 var roamingMinerexOnedirectory =
-               Path.Combine(roamingAppData,  "Minerex ONE 5.0");
+               Path.Combine(roamingAppData, Constants.MinerexOneDirectoryNameBefore6Dot2);
                 var roamingMinerexOneBralerodirectory =
                Path.Combine(roamingAppData, "Minerex ONE 5.0 Bralero");
                 if (isTOUpgrade)
                 {
                     roamingMinerexOnedirectory =
-               Path.Combine(roamingAppData, "Minerex ONE");
+               Path.Combine(roamingAppData, Constants.MinerexOneDirectoryNameAfter6Dot2);
                     roamingMinerexOneBralerodirectory =
                    Path.Combine(roamingAppData,"Minerex ONE Bralero");
                 }
@@ -325,7 +325,7 @@ namespace Updater
                 //Delete Program Files -Minerex ONE Data
                 var pfMinerexOneDataDirectory =
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-                             "Minerex ONE Data");
+                             Constants.MinerexCalleriaDirectoryNameAfter6Dot2);
                 if (isTOUpgrade)
                 {
                     // Program Files folders are removed only when already empty. The non-recursive
@@ -342,7 +342,7 @@ namespace Updater
                     //Delete Program Files -Minerex Calleria
                     var rootDirectory =
                     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-                                 "Minerex Calleria");
+                                 Constants.MinerexCalleriaDirectoryNameBefore6Dot2);
                     if (Directory.Exists(rootDirectory) && Directory.GetDirectories(rootDirectory).Length == 0 &&
                         Directory.GetFiles(rootDirectory).Length == 0)
                     {
@@ -378,7 +378,7 @@ namespace Updater
                     {
                         var tRRootDirectory =
                         Path.Combine(programDirectory,
-                                     "Minerex Calleria");
+                                     Constants.MinerexCalleriaDirectoryNameBefore6Dot2);
                         if (Directory.Exists(tRRootDirectory) && Directory.GetDirectories(tRRootDirectory).Length == 0 &&
                             Directory.GetFiles(tRRootDirectory).Length == 0)
                         {

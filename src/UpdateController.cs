@@ -290,7 +290,7 @@ namespace Updater
             if (hasBrand)
             {
                 progress.UpdateCurrentStatus(0, "Extracting Brand package");
-                string brandingDirectory = Path.Combine(unzipDirectory, "Branding");
+                string brandingDirectory = Path.Combine(unzipDirectory, Constants.BrandingDirectory);
                 ExtractPackage(progress, remoteStatus, _manifest.BrandPackage, brandingDirectory);
             }
 
@@ -410,11 +410,11 @@ namespace Updater
                     if (t1installedVersion < new Version(6, 3, 0, 0) && t1installerVersion >= new Version(6, 3, 0, 0))
                     {
                         string rootDirectory = ManifestHelper.InstallationRootDirectory(_manifest);
-                        var restartUpdatedName = Path.Combine(directory, "MELTANO.Wealth.Framework.Restart.exe");
+                        var restartUpdatedName = Path.Combine(directory, Constants.latestRestartExecutable);
                         if (!string.IsNullOrEmpty(installedVersionLocation))
                         {
                             var oldexists = installedVersionLocation;
-                            var restartOldexistName = Path.Combine(oldexists, "Minerex.Financial.SmartOne.Restart.exe");
+                            var restartOldexistName = Path.Combine(oldexists, Constants.oldRestartExecutable);
                             try
                             {
                                 Logger.Info("CopyRestartExecutableToDirectory:Copying restart executable from {0} to {1}", restartUpdatedName, restartOldexistName);

@@ -40,7 +40,7 @@ namespace Updater.Shell
                         // For an entry point "D:\A\current\x.exe" this gives
                         // "D:\A\current\Branding\app.ico". If the file is missing, the entry point
                         // path stays as the icon.
-                        string brandIconFullPath = Path.Combine(Path.Combine(installDir, "Branding"), "app.ico");
+                        string brandIconFullPath = Path.Combine(Path.Combine(installDir, Constants.BrandingDirectory), Constants.ApplicationIconFile);
                         if (File.Exists(brandIconFullPath))
                         {
                             displayIconKey = brandIconFullPath;
@@ -200,7 +200,7 @@ namespace Updater.Shell
                 
                 using (RegistryKey hkcu = Registry.CurrentUser)
                 {
-                    using (RegistryKey protocolHandleKey = hkcu.CreateSubKey(@"SOFTWARE\Classes\MELTANO-ONE-launcher"))
+                    using (RegistryKey protocolHandleKey = hkcu.CreateSubKey(Constants.ProtocolHandleKeyName))
                     {
                         // The default value for the registry key.
                         protocolHandleKey.SetValue(null, Resources.ProtocolHandleDefaultData);
@@ -244,7 +244,7 @@ namespace Updater.Shell
             }
             catch (Exception exception)
             {
-                Logger.Error(exception, "SetRegistryForProtocolHandling: Failure occurred while creating registry key at {0}\\{1}", @"SOFTWARE\Classes", Resources.ProtocolHandleKey);
+                Logger.Error(exception, "SetRegistryForProtocolHandling: Failure occurred while creating registry key at {0}\\{1}", Constants.ProtocolHandleKeyRoot, Resources.ProtocolHandleKey);
             }
         }
 
@@ -261,13 +261,13 @@ namespace Updater.Shell
                 // Protocol registration then continues without the legacy cleanup.
                 if (versionCur < new Version(6, 3, 4, 0))
                 {
-                    SafeDeleteProtocolHandleRegKey(@"SOFTWARE\Classes",
-                                             @"SOFTWARE\Classes\MELTANO-ONE-launcher");
+                    SafeDeleteProtocolHandleRegKey(Constants.ProtocolHandleKeyRoot,
+                                             Constants.ProtocolHandleKeyName);
                 }
             }
             catch (Exception exception)
             {
-                Logger.Error(exception, "DeleteProtocolRegKeyIfExistForLegacyVersion: Failed to remove protocol handle registry key {0}\\{1}", @"SOFTWARE\Classes", Resources.ProtocolHandleKey);
+                Logger.Error(exception, "DeleteProtocolRegKeyIfExistForLegacyVersion: Failed to remove protocol handle registry key {0}\\{1}", Constants.ProtocolHandleKeyRoot, Resources.ProtocolHandleKey);
             }
 
         }
@@ -276,7 +276,7 @@ namespace Updater.Shell
         {
             try
             {
-                using (RegistryKey classKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Classes", true))
+                using (RegistryKey classKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Constants.ProtocolHandleKeyRoot, true))
                 {
                     if (classKey != null)
                     {
@@ -344,19 +344,19 @@ namespace Updater.Shell
             {
                 if(manifest.Description.Environment == "Prod")
                 {
-                    registryKeyName = "MinerexONE";
+                    registryKeyName = Constants.UninstallOldRegKeyAppNameInProd;
                 }
                 else
-                    registryKeyName = "MinerexONE-QA";
+                    registryKeyName = Constants.UninstallOldRegKeyAppNameInQA;
             }
             else
             {
                 if (manifest.Description.Environment == "Prod")
                 {
-                    registryKeyName = "MELTANO ONE";
+                    registryKeyName = Constants.UninstallNewRegKeyAppNameInProd;
                 }
                 else
-                    registryKeyName = "MELTANO ONE-QA";
+                    registryKeyName = Constants.UninstallNewRegKeyAppNameInQA;
             }
                 
 
@@ -549,7 +549,7 @@ namespace Updater.Shell
                             // product name. The ordinal, case-sensitive substring match also catches
                             // the "-QA" entries. If both a legacy and a current entry exist, which one
                             // is returned depends on that order.
-                            if (subkey_name.Contains("MELTANO ONE") || subkey_name.Contains("MinerexONE"))
+                            if (subkey_name.Contains(Constants.UninstallNewRegKeyAppNameInProd) || subkey_name.Contains(Constants.UninstallOldRegKeyAppNameInProd))
                             {
                                 version = (string)subkey.GetValue("DisplayVersion");
                                 Installlocation = (string)subkey.GetValue("InstallLocation");
@@ -584,7 +584,7 @@ namespace Updater.Shell
                         {
                             // Same matching rule as getInstalledVersion, so the first matching entry
                             // supplies both version and DisplayName.
-                            if (subkey_name.Contains("MELTANO ONE") || subkey_name.Contains("MinerexONE"))
+                            if (subkey_name.Contains(Constants.UninstallNewRegKeyAppNameInProd) || subkey_name.Contains(Constants.UninstallOldRegKeyAppNameInProd))
                             {
                                 version = (string)subkey.GetValue("DisplayVersion");
                                 DisplayName = (string)subkey.GetValue("DisplayName");

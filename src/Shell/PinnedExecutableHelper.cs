@@ -86,7 +86,7 @@ namespace Updater.Shell
                     {
                         // program shortcuts can be placed directly into the directory or in a
                         // subdirectory, so check for both.
-                        programMenuPath = System.IO.Path.Combine(programsMenuPath, "Minerex Calleria");
+                        programMenuPath = System.IO.Path.Combine(programsMenuPath, Constants.MinerexCalleriaDirectoryNameBefore6Dot2);
                     }
 
                     // The same folder is scanned twice: once with the taskbar verb IDs and once
@@ -442,8 +442,8 @@ namespace Updater.Shell
                     if (_manifest.Description.HasBrandPackage)
                     {
                         // unpack to branding subdirectory
-                        string brandTargetDirectory = Path.Combine(Path.GetDirectoryName(newShortcutPath), "Branding");
-                        var brandedIconpath = Path.Combine(brandTargetDirectory, "app.ico");
+                        string brandTargetDirectory = Path.Combine(Path.GetDirectoryName(newShortcutPath), Constants.BrandingDirectory);
+                        var brandedIconpath = Path.Combine(brandTargetDirectory, Constants.ApplicationIconFile);
 
                         // only use if it exists (fall back to EXE if it doesn't)
                         if (File.Exists(brandedIconpath))
@@ -516,7 +516,7 @@ namespace Updater.Shell
                 }
                 else
                 {
-                    path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Minerex Calleria");
+                    path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), Constants.MinerexCalleriaDirectoryNameBefore6Dot2);
                     newStartMenuShortcut = Path.Combine(path, resolveTargetName + ".lnk");
                 }
 

@@ -119,10 +119,10 @@ namespace Updater.Shell
                 {
                     // in case of branding we may not have updated the Main exe's icon at all
                     // so we can read the app icon path from Branding directory
-                    string brandingDirectory = Path.Combine(Path.GetDirectoryName(executable), "Branding");
+                    string brandingDirectory = Path.Combine(Path.GetDirectoryName(executable), Constants.BrandingDirectory);
                     // A branding icon is used only when its file actually exists. Otherwise the
                     // icon stays as passed in.
-                    string icoFile = Path.Combine(brandingDirectory, "app.ico");
+                    string icoFile = Path.Combine(brandingDirectory, Constants.ApplicationIconFile);
                     if (File.Exists(icoFile))
                         icon = icoFile;
                 }
@@ -327,7 +327,7 @@ namespace Updater.Shell
 
                 if (location == ShortcutLocation.StartMenu)
                 {
-                    prevShortcutDirectory = GetT1StartMenuOldShortCutDirectory(location, "Minerex Calleria");
+                    prevShortcutDirectory = GetT1StartMenuOldShortCutDirectory(location, Constants.MinerexCalleriaDirectoryNameBefore6Dot2);
                     newShortcutDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs");
                     prevShortcutTarget = Path.Combine(prevShortcutDirectory, linkTargetProductName + ".lnk");
                     newShortcutTarget = Path.Combine(newShortcutDirectory, linkTargetProductName + ".lnk");
@@ -474,7 +474,7 @@ namespace Updater.Shell
                             Version ver = new Version(version);
                             string windowsStartMenuProgramsDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs");
                             if (ver >= new Version(6, 2, 0, 0))
-                                RemoveShortcuts((Path.Combine(windowsStartMenuProgramsDir, "Minerex Calleria")), executables);
+                                RemoveShortcuts((Path.Combine(windowsStartMenuProgramsDir, Constants.MinerexCalleriaDirectoryNameBefore6Dot2)), executables);
                             else
                                 RemoveShortcuts(windowsStartMenuProgramsDir, executables);
                         }

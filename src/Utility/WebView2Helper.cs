@@ -131,7 +131,7 @@ namespace Updater.Utility
             // processes using it must share one environment configuration.
             return Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "MELTANO Wealth",
+                Constants.TopLevelApplicationDirectory,
                 "Data",
                 "Framework",
                 "InstallerEdgeCache");
