@@ -308,7 +308,7 @@ namespace Updater
 				if (_packageInformation.IsLegacyClickonceInstallation)
 				{
 					_installer = new ClickonceUpdateController(_packageInformation.Url, true, true, _installationProgress, _remoteStatus, _sessionToken, false, string.Empty);
-					_installer.OnComplete += InstallerCickOnceInstallerOnComplete;
+					_installer.OnComplete += InstallerClickOnceInstallerOnComplete;
 					_installer.RunAsync();
 				}
 				else
@@ -352,7 +352,7 @@ namespace Updater
 			}
 		}
 
-		private void InstallerCickOnceInstallerOnComplete(object sender, InstallCopmleteEventArgs e)
+		private void InstallerClickOnceInstallerOnComplete(object sender, InstallCompleteEventArgs e)
 		{
 			if (e.Success)
 			{

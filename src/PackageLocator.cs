@@ -335,16 +335,16 @@ namespace Updater
 
             // Version.Build and Revision are -1 when the target had fewer than four parts, giving
             // names like "5_2_-1_-1".
-            var versionDano = String.Format("{0}_{1}_{2}_{3}", new object[] { _version.Major, _version.Minor, _version.Build, _version.Revision });
+            var versionDirectoryName = String.Format("{0}_{1}_{2}_{3}", new object[] { _version.Major, _version.Minor, _version.Build, _version.Revision });
 
-            Logger.Info("Searching for directory {0} in {1}", versionDano, applicationFilesDir);
+            Logger.Info("Searching for directory {0} in {1}", versionDirectoryName, applicationFilesDir);
 
-            var directoryName = FileHelper.FindDirectory(applicationFilesDir, versionDano, true);
+            var directoryName = FileHelper.FindDirectory(applicationFilesDir, versionDirectoryName, true);
 
             // A folder that only contains the version as part of another build's is not it.
-            if (String.IsNullOrEmpty(directoryName) || !ContainsVersion(Path.GetFileName(directoryName), versionDano))
+            if (String.IsNullOrEmpty(directoryName) || !ContainsVersion(Path.GetFileName(directoryName), versionDirectoryName))
             {
-                Logger.Info("Directory {0} not found", versionDano);
+                Logger.Info("Directory {0} not found", versionDirectoryName);
                 return false;
             }
 

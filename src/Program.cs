@@ -360,7 +360,7 @@ namespace Updater
             }
         }
 
-        void ClickonceInstaller_OnComplete(object sender, InstallCopmleteEventArgs e)
+        void ClickonceInstaller_OnComplete(object sender, InstallCompleteEventArgs e)
         {
             _clickonceWait.Set();
         }
@@ -503,9 +503,9 @@ namespace Updater
                     Environment.Exit(0);
                 }
             }
-            catch (Exception e2)
+            catch (Exception e)
             {
-                Logger.Error(e2, "Exception occured in CheckIfT1IsRunningAndNotifyUser.");
+                Logger.Error(e, "Exception occured in CheckIfT1IsRunningAndNotifyUser.");
                 return;
             }
         }

@@ -38,7 +38,7 @@ namespace Updater.Clickonce
             _productId = productId;
         }
 
-        public event EventHandler<InstallCopmleteEventArgs> OnComplete;
+        public event EventHandler<InstallCompleteEventArgs> OnComplete;
 
         public void RunAsync()
         {
@@ -91,10 +91,10 @@ namespace Updater.Clickonce
             }
 
             _remoteStatus.UpdateComplete(false, success ? null : new Exception(message), Logger.LogFile, _deploymentUrl, true);
-            EventHandler<InstallCopmleteEventArgs> handler = OnComplete;
+            EventHandler<InstallCompleteEventArgs> handler = OnComplete;
             if (handler != null)
             {
-                handler(this, new InstallCopmleteEventArgs(success, message));
+                handler(this, new InstallCompleteEventArgs(success, message));
             }
         }
     }

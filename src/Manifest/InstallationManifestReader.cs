@@ -8,7 +8,7 @@ namespace Updater.Manifest
 {
     public class InstallationManifestReader
     {
-        private InstallationManifestReader.PackageElementType _elmentType;
+        private PackageElementType _elementType;
         private InstallationManifest _installationManifest;
         public InstallationManifest ReadFromXml(string file)
         {
@@ -57,11 +57,11 @@ namespace Updater.Manifest
                                 // other wrapper is met.
                                 if (reader.Name == "basePackage")
                                 {
-                                    this._elmentType = InstallationManifestReader.PackageElementType.Base;
+                                    _elementType = PackageElementType.Base;
                                 }
                                 if (reader.Name == "brandPackage")
                                 {
-                                    this._elmentType = InstallationManifestReader.PackageElementType.Brand;
+                                    _elementType = PackageElementType.Brand;
                                 }
                                 if (reader.Name == "package")
                                 {
@@ -192,11 +192,11 @@ namespace Updater.Manifest
             }
             // A package read before any basePackage or brandPackage wrapper is parsed but attached
             // to neither slot.
-            if (this._elmentType == InstallationManifestReader.PackageElementType.Base)
+            if (_elementType == PackageElementType.Base)
             {
                 _installationManifest.BasePackage = p;
             }
-            if (this._elmentType == InstallationManifestReader.PackageElementType.Brand)
+            if (_elementType == PackageElementType.Brand)
             {
                 _installationManifest.BrandPackage = p;
             }
@@ -213,7 +213,7 @@ namespace Updater.Manifest
                 a.Name = reader.GetAttribute("name");
                 // Only base packages keep an assembly identity. BasePackage must already be set by
                 // an earlier package element, otherwise this throws and the manifest is rejected.
-                if (this._elmentType == InstallationManifestReader.PackageElementType.Base)
+                if (_elementType == PackageElementType.Base)
                 {
                     _installationManifest.BasePackage.AssemblyIdentity = a;
                 }

@@ -32,7 +32,7 @@ namespace Updater.Properties
         internal static string ProtocolDefaultIconSubKeyName => ResourceManager.GetString("ProtocolDefaultIconSubKeyName", Culture);
         internal static string ProtocolHandleShellSubKeyName => ResourceManager.GetString("ProtocolHandleShellSubKeyName", Culture);
         internal static string ProtocolHandleShellSubKeyData => ResourceManager.GetString("ProtocolHandleShellSubKeyData", Culture);
-        internal static string ProtocolHandleOenSubKeyName => ResourceManager.GetString("ProtocolHandleOenSubKeyName", Culture);
+        internal static string ProtocolHandleOpenSubKeyName => ResourceManager.GetString("ProtocolHandleOpenSubKeyName", Culture);
         internal static string ProtocolHandleCommandSubKeyName => ResourceManager.GetString("ProtocolHandleCommandSubKeyName", Culture);
         internal static string ProtocolHandleApplicationSubKeyName => ResourceManager.GetString("ProtocolHandleApplicationSubKeyName", Culture);
         internal static string ProtocolHandleAppSubKeyValueName => ResourceManager.GetString("ProtocolHandleAppSubKeyValueName", Culture);

@@ -221,7 +221,7 @@ namespace Updater.Shell
                         {
                             shellKey.SetValue(null, Resources.ProtocolHandleShellSubKeyData);
 
-                            using (RegistryKey openKey = shellKey.CreateSubKey(Resources.ProtocolHandleOenSubKeyName))
+                            using (RegistryKey openKey = shellKey.CreateSubKey(Resources.ProtocolHandleOpenSubKeyName))
                             {
                                 using (RegistryKey commandKey = openKey.CreateSubKey(Resources.ProtocolHandleCommandSubKeyName))
                                 {

@@ -617,10 +617,10 @@ namespace Updater.Shell
                 // none matches, the method returns false without doing anything.
                 for (int i = 0; i < verbs.Count; i++)
                 {
-                    dynamic verb2 = verbs.Item(i);
-                    if (verb2.Name.Equals(verb))
+                    dynamic shellVerb = verbs.Item(i);
+                    if (shellVerb.Name.Equals(verb))
                     {
-                        verb2.DoIt();
+                        shellVerb.DoIt();
                         return true;
                     }
                 }

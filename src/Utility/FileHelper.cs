@@ -119,10 +119,10 @@ namespace Updater.Utility
         /// example, files of 1500 and 600 bytes give 2100 / 1024 = 2. Throws if the folder is
         /// missing or unreadable.
         /// </summary>
-        public static long GetDirectorySize(string p)
+        public static long GetDirectorySize(string directoryPath)
         {
             // Only the files directly inside the directory are counted.
-            string[] files = Directory.GetFiles(p, "*.*");
+            string[] files = Directory.GetFiles(directoryPath, "*.*");
             long size = 0;
             foreach (string name in files)
             {

@@ -23,12 +23,12 @@ namespace Updater.UI.Font
         public static void AddMemoryFont(Byte[] fontResource)
         {
             IntPtr pointer;
-            uint x = 0;
+            uint fontCount = 0;
             // The font bytes go into unmanaged memory because both AddFontMemResourceEx and
             // AddMemoryFont take a pointer.
             pointer = Marshal.AllocCoTaskMem(fontResource.Length);
             System.Runtime.InteropServices.Marshal.Copy(fontResource, 0, pointer, fontResource.Length);
-            AddFontMemResourceEx(pointer, (uint) fontResource.Length, IntPtr.Zero, ref x);
+            AddFontMemResourceEx(pointer, (uint) fontResource.Length, IntPtr.Zero, ref fontCount);
             // PrivateFontCollection only lists families loaded here; each call appends, so GetFont
             // indexes follow the order fonts were added. The collection reads the font from this
             // memory for as long as it lives, so the memory is not freed.

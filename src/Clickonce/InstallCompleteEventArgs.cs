@@ -2,9 +2,9 @@ using System;
 
 namespace Updater.Clickonce
 {
-    public class InstallCopmleteEventArgs : EventArgs
+    public class InstallCompleteEventArgs : EventArgs
     {
-        public InstallCopmleteEventArgs(bool success, string message)
+        public InstallCompleteEventArgs(bool success, string message)
         {
             Success = success;
             Message = message;
