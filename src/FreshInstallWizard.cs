@@ -244,8 +244,8 @@ namespace Updater
 		private void _packageDownloader_DownloadComplete(object sender, PackageDownloadCompleteEventArgs e)
 		{
 			string manifestFile = e.ManifestFile;
-			bool isUiUpdate = false, isLiteInstall = false;
-			UpdateController app = new UpdateController(manifestFile, e.ManifestLocation, true, true, _installationProgress, _remoteStatus, isUiUpdate, isLiteInstall);
+			bool isUpdate = false, isClickOnceUpgrade = false;
+			UpdateController app = new UpdateController(manifestFile, e.ManifestLocation, true, true, _installationProgress, _remoteStatus, isUpdate, isClickOnceUpgrade);
 
 			if (e.Success && app.Run(_sessionToken, _tsaIdentity, _expiryDateTime) == 0)
 			{
@@ -331,8 +331,8 @@ namespace Updater
 				SetState(WizardState.Install);
 
 				var manifestFile = Path.Combine(Path.Combine(Path.GetDirectoryName(thisPath), _packageInformation.AssignedVersion), _packageInformation.Url);
-				bool isUiUpdate = false, isLiteInstall = false;
-				var update = new UpdateController(manifestFile, manifestFile, false, true, _installationProgress, _remoteStatus, isUiUpdate, isLiteInstall);
+				bool isUpdate = false, isClickOnceUpgrade = false;
+				var update = new UpdateController(manifestFile, manifestFile, false, true, _installationProgress, _remoteStatus, isUpdate, isClickOnceUpgrade);
 
 				if (update.Run(_sessionToken, _tsaIdentity, _expiryDateTime) != 0)
 				{

@@ -234,7 +234,7 @@ namespace Updater
             Logger.Info("Install called with source manifest set to {0} and silent mode={1} and isClickOnceUpgrade={2} and launch={3}",
                 installationManifest, silent, isClickOnceUpgrade, launch);
 
-            bool isLegacyClickOnce = false;
+            bool isUpdate = false;
             // A relative manifest name is resolved against the working directory. When that
             // directory is on a network path, the package is first downloaded locally.
             string packageLocation = Environment.CurrentDirectory;
@@ -266,7 +266,7 @@ namespace Updater
             }
 
             var controller = new UpdateController(installationManifest, packageLocation, silent,
-                                  launch, _progress, _remoteStatus, isLegacyClickOnce,
+                                  launch, _progress, _remoteStatus, isUpdate,
                                   isClickOnceUpgrade);
             controller.InitialManifestLocation = initialManifestLocation;
 
@@ -342,12 +342,12 @@ namespace Updater
             }
             else
             {
-                bool isLegacyClickOnce2008 = true;
+                bool isUpdate = true;
                 bool isClickOnceUpgrade = false;
 
                 // The manifest is passed as both manifest and package location.
                 UpdateController controller = new UpdateController(installationManifest, installationManifest, silent,
-                                                   launch, _progress, _remoteStatus, isLegacyClickOnce2008,
+                                                   launch, _progress, _remoteStatus, isUpdate,
                                                    isClickOnceUpgrade);
 
                 if (packageLocator != null)
@@ -470,7 +470,7 @@ namespace Updater
         /// Stops a fresh install while a client process is running: it shows a warning and exits
         /// with code 0, so the caller sees success.
         /// </summary>
-        private static void CheckIfT1IsRunningAndNotifyUser(CommandLineSwitches _commandLineSwitches)
+        private static void CheckIfT1IsRunningAndNotifyUser(CommandLineSwitches commandLineSwitches)
         {
             try
             {
@@ -480,7 +480,7 @@ namespace Updater
                 // Non-short-circuit OR; both process lookups have already run anyway.
                 if (t1someVersionrunning | brandNameT1SomeVersionrunning)
                 {
-                    if (_commandLineSwitches.BrandName == "BRIBENO")
+                    if (commandLineSwitches.BrandName == "BRIBENO")
                     {
                         Logger.Info("Another instance of SmartStation is running");
                         MessageBox.Show(Constants.SSRunningNotificationMessage, Constants.SSRunningNotificationCaption,

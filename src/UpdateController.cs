@@ -395,9 +395,9 @@ namespace Updater
             }
         }
 
-        private void CopyRestartExecutableToDirectory(string directory, bool _isUpdate)
+        private void CopyRestartExecutableToDirectory(string directory, bool isUpdate)
         {
-            if (_isUpdate)
+            if (isUpdate)
             {
                 try
                 {

@@ -56,8 +56,8 @@ namespace Updater.Shell
         /// <param name="installDirectory">New installation directory eg: c:\Users\<user>\AppData\Local</param>
         /// <param name="deleteAll">Should the pinned applications be removed.</param>
         /// <param name="version">product version</param>
-        /// <param name="_manifest">Installation Manifest</param>
-        public static void UpdatePinnedExecutables(string installationRoot, string installDirectory, bool deleteAll, string version, bool IsUpdate, InstallationManifest _manifest = null)
+        /// <param name="manifest">Installation Manifest</param>
+        public static void UpdatePinnedExecutables(string installationRoot, string installDirectory, bool deleteAll, string version, bool isUpdate, InstallationManifest manifest = null)
         {
             try
             {
@@ -69,9 +69,9 @@ namespace Updater.Shell
                 }
 
                 string applicationData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                // Start menu pins pass no IsUpdate, so their links are saved in place and never
+                // Start menu pins pass no isUpdate, so their links are saved in place and never
                 // overwritten by the start menu copy.
-                InternalUpdatePinnedExecutables(System.IO.Path.Combine(applicationData, windowsStartMenuPath), installationRoot, installDirectory, deleteAll, true, true, _manifest);
+                InternalUpdatePinnedExecutables(System.IO.Path.Combine(applicationData, windowsStartMenuPath), installationRoot, installDirectory, deleteAll, true, true, manifest);
 
                 // updating programs menu with new icon.
                 var programsMenuPath = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
@@ -93,17 +93,17 @@ namespace Updater.Shell
                     // with the start menu verb IDs, so both kinds of pin are removed. With
                     // deleteLink false, the shortcut files themselves are kept. When updating,
                     // each link is rewritten once per pass.
-                    InternalUpdatePinnedExecutables(programMenuPath, installationRoot, installDirectory, deleteAll, false, false, _manifest);
-                    InternalUpdatePinnedExecutables(programMenuPath, installationRoot, installDirectory, deleteAll, true, false, _manifest);
+                    InternalUpdatePinnedExecutables(programMenuPath, installationRoot, installDirectory, deleteAll, false, false, manifest);
+                    InternalUpdatePinnedExecutables(programMenuPath, installationRoot, installDirectory, deleteAll, true, false, manifest);
                 }
 
                 // updating taskbar with new icon if any carried out.
-                InternalUpdatePinnedExecutables(System.IO.Path.Combine(applicationData, windowsTaskbarPath), installationRoot, installDirectory, deleteAll, false, true, _manifest, IsUpdate);
+                InternalUpdatePinnedExecutables(System.IO.Path.Combine(applicationData, windowsTaskbarPath), installationRoot, installDirectory, deleteAll, false, true, manifest, isUpdate);
 
                 // Updating Desktop with new icon if any carried out.
-                InternalUpdatePinnedExecutables(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), installationRoot, installDirectory, deleteAll, false, true, _manifest, IsUpdate);
+                InternalUpdatePinnedExecutables(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), installationRoot, installDirectory, deleteAll, false, true, manifest, isUpdate);
                 // The startup folder is handled the same way as the desktop.
-                InternalUpdatePinnedExecutables(Environment.GetFolderPath(Environment.SpecialFolder.Startup), installationRoot, installDirectory, deleteAll, false, true, _manifest, IsUpdate);
+                InternalUpdatePinnedExecutables(Environment.GetFolderPath(Environment.SpecialFolder.Startup), installationRoot, installDirectory, deleteAll, false, true, manifest, isUpdate);
 
                 RefreshIconCache();
             }
@@ -115,7 +115,7 @@ namespace Updater.Shell
             }
         }
 
-        private static void InternalUpdatePinnedExecutables(string pinnedAppPath, string installationRoot, string installDirectory, bool deleteAll, bool startMenu, bool deleteLink, InstallationManifest _manifest, bool IsUpdate = false)
+        private static void InternalUpdatePinnedExecutables(string pinnedAppPath, string installationRoot, string installDirectory, bool deleteAll, bool startMenu, bool deleteLink, InstallationManifest manifest, bool isUpdate = false)
         {
             // Get application data folder (AppData\Roaming)
             string applicationData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
@@ -185,7 +185,7 @@ namespace Updater.Shell
                     }
                     else
                     {
-                        UpdateLink(shortcut, binFolderPath, _manifest, IsUpdate);
+                        UpdateLink(shortcut, binFolderPath, manifest, isUpdate);
                     }
                 }
                 catch (Exception ex)
@@ -196,7 +196,7 @@ namespace Updater.Shell
 
             // Both operands are plain bools, so the non-short-circuit & gives the same result as
             // &&. Legacy removal runs only on update passes that aren't start menu passes.
-            if (!startMenu & IsUpdate)
+            if (!startMenu & isUpdate)
             {
                 //Remove 5.9 pinned executable from taskbar which doesnt match the
                 //naming convention of 5.9.x.x.appref-ms hence added the patch.
@@ -384,7 +384,7 @@ namespace Updater.Shell
         /// </summary>
         /// <param name="shortcut">ShortCut constructed from .Lnk file</param>
         /// <param name="newAppPath">New Shortcut path</param>
-        private static void UpdateLink(ShellLink shortcut, string newAppPath, InstallationManifest _manifest, bool IsUpdate)
+        private static void UpdateLink(ShellLink shortcut, string newAppPath, InstallationManifest manifest, bool isUpdate)
         {
             Logger.Info("UpdateLink: Processing shortcut '{0}'", shortcut.ShortCutFile);
 
@@ -396,7 +396,7 @@ namespace Updater.Shell
             // Neither the manifest nor its name is checked for null. If either is null, the line
             // above or Path.Combine throws outside UpdateLink's try block, and the per-shortcut
             // catch in InternalUpdatePinnedExecutables logs it and moves on to the next shortcut.
-            var exeName = _manifest.BasePackage?.AssemblyIdentity?.Name;
+            var exeName = manifest.BasePackage?.AssemblyIdentity?.Name;
             var newShortcutPath = Path.Combine(newAppPath, exeName);
             Logger.Info("UpdateLink: New shortcut target: '{0}'", newShortcutPath);
 
@@ -439,7 +439,7 @@ namespace Updater.Shell
 
                     // The branded icon is expected at <new target dir>\Branding\app.ico. If that
                     // file is missing, the executable stays as the icon.
-                    if (_manifest.Description.HasBrandPackage)
+                    if (manifest.Description.HasBrandPackage)
                     {
                         // unpack to branding subdirectory
                         string brandTargetDirectory = Path.Combine(Path.GetDirectoryName(newShortcutPath), Constants.BrandingDirectory);
@@ -468,13 +468,13 @@ namespace Updater.Shell
 
                 // A version string that Version can't parse throws here. The catch below then logs
                 // it, and the shortcut is neither saved nor copied.
-                version = new Version(_manifest.Identity.Version.ToString());
+                version = new Version(manifest.Identity.Version.ToString());
 
                 // On update, the edited link goes through the copy routine instead of being saved
                 // in place, so its AppUserModelId comes from the start menu shortcut.
-                if (IsUpdate)
+                if (isUpdate)
                 {
-                    CopyShortcutfromStartMenuToSyncAppModelID(shortcut, _manifest, version);
+                    CopyShortcutfromStartMenuToSyncAppModelID(shortcut, manifest, version);
                 }
                 else
                 {
@@ -495,21 +495,21 @@ namespace Updater.Shell
         /// This method copies the shortcut from startmenu to the oldtaskbar shortcut.This is done to ensure that all pins get the update AppuModelId
         /// </summary>
 
-        private static void CopyShortcutfromStartMenuToSyncAppModelID(ShellLink shortcut, InstallationManifest _manifest, Version _version)
+        private static void CopyShortcutfromStartMenuToSyncAppModelID(ShellLink shortcut, InstallationManifest manifest, Version version)
         {
             try
             {
                 string oldTaskbarShortcut = shortcut.ShortCutFile;
                 string newStartMenuShortcut = string.Empty;
 
-                var _product = _manifest.Description.Product;
-                var brandPackage = _manifest.BrandPackage;
+                var product = manifest.Description.Product;
+                var brandPackage = manifest.BrandPackage;
                 // The brand product name is used when it is non-empty, otherwise the product name.
                 // For example, a brand "X" gives "X.lnk".
-                var _brandProductName = brandPackage != null && !string.IsNullOrEmpty(brandPackage.ProductName) ? brandPackage.ProductName : null;
-                var resolveTargetName = !string.IsNullOrEmpty(_brandProductName) ? _brandProductName : _product;
+                var brandProductName = brandPackage != null && !string.IsNullOrEmpty(brandPackage.ProductName) ? brandPackage.ProductName : null;
+                var resolveTargetName = !string.IsNullOrEmpty(brandProductName) ? brandProductName : product;
                 var path = string.Empty;
-                if (_version >= new Version(6, 2, 0, 0))
+                if (version >= new Version(6, 2, 0, 0))
                 {
                     path = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
                     newStartMenuShortcut = Path.Combine(path, resolveTargetName + ".lnk");

@@ -46,9 +46,8 @@ namespace Updater.Shell
         public static void CreateShortcut(InstallationManifest manifest, ShortcutLocation locations, bool updateOnly, string arguments, bool hasBrandPackage)
         {
             string executable = ManifestHelper.InstallationEntryPoint(manifest);
-            // The name is misleading: this is the folder that holds the entry point, and any
-            // branding start-up file is resolved against it.
-            string exeName = Path.GetDirectoryName(executable);
+            // Any branding start-up file is resolved against the folder of the entry point.
+            string executableDirectory = Path.GetDirectoryName(executable);
             // default value would be the main executable (no branding)
             string linkTarget = executable;
 
@@ -60,7 +59,7 @@ namespace Updater.Shell
 
             if (brandingPackage != null && !String.IsNullOrEmpty(brandingPackage.AppStartUp))
             {
-                linkTarget = Path.Combine(exeName, brandingPackage.AppStartUp);
+                linkTarget = Path.Combine(executableDirectory, brandingPackage.AppStartUp);
             }
 
             // The branded product name takes precedence over the manifest product name for the
@@ -105,10 +104,10 @@ namespace Updater.Shell
         }
 
         /// <summary>
-        /// The last parameter receives the .lnk path from the caller, and exeName receives the link
-        /// target. Errors are logged and swallowed, so a failed link never stops the install.
+        /// Saves a link to linkTarget as shortcutFile. Errors are logged and swallowed, so a failed
+        /// link never stops the install.
         /// </summary>
-        private static void InstallShortcut(bool hasBrandPackage, InstallationManifest manifest, String executable, string description, string arguments, string icon, string exeName, string linkTarget)
+        private static void InstallShortcut(bool hasBrandPackage, InstallationManifest manifest, String executable, string description, string arguments, string icon, string linkTarget, string shortcutFile)
         {
             try
             {
@@ -131,7 +130,7 @@ namespace Updater.Shell
                 string linkIcon = String.IsNullOrEmpty(icon) ? executable : icon;
                 ShellLink link = new ShellLink()
                 {
-                    Target = exeName,
+                    Target = linkTarget,
                     IconPath = linkIcon,
                     WorkingDirectory = Path.GetDirectoryName(executable),
                     Description = description,
@@ -145,12 +144,12 @@ namespace Updater.Shell
                 // entry.
                 link.SetAppUserModelId(appId);
 
-                Logger.Info("About to save shortcut: {0} (target {1}, workingDir {2}, args {3},icon {4})", linkTarget, link.Target, link.WorkingDirectory, link.Arguments, linkIcon);
-                link.Save(linkTarget);
+                Logger.Info("About to save shortcut: {0} (target {1}, workingDir {2}, args {3},icon {4})", shortcutFile, link.Target, link.WorkingDirectory, link.Arguments, linkIcon);
+                link.Save(shortcutFile);
             }
             catch (Exception e)
             {
-                Logger.Error(e, "InstallShortcut : Failed to save shortcut {0}", linkTarget);
+                Logger.Error(e, "InstallShortcut : Failed to save shortcut {0}", shortcutFile);
                 // ignore, not worth failing over
             }
         }
