@@ -48,7 +48,7 @@ namespace Updater
                 _target = target;
             }
 
-            _hasUdwUpdateLocation = hasUdwUpdateLocation; ;
+            _hasUdwUpdateLocation = hasUdwUpdateLocation;
             _udwUpdateLocation = udwUpdateLocation;
             _checkServer = checkServer;
 
@@ -335,7 +335,7 @@ namespace Updater
 
             // Version.Build and Revision are -1 when the target had fewer than four parts, giving
             // names like "5_2_-1_-1".
-            var versionDirectoryName = String.Format("{0}_{1}_{2}_{3}", new object[] { _version.Major, _version.Minor, _version.Build, _version.Revision });
+            var versionDirectoryName = String.Format("{0}_{1}_{2}_{3}", _version.Major, _version.Minor, _version.Build, _version.Revision);
 
             Logger.Info("Searching for directory {0} in {1}", versionDirectoryName, applicationFilesDir);
 

@@ -136,21 +136,14 @@ namespace Updater
 
                 //Pin the executables to taskbar and start menu
                 _installationProgress.UpdateOverallStatus(60, "Pinned applications", "Creating");
-                string editRootDirectory = ManifestHelper.InstallationRootDirectory(_manifest);
-                string editInstallDirectory = ManifestHelper.InstallationDirectory(_manifest);
                 string version = _manifest.Identity.Version.ToString();
-                Logger.Info("UpdateController:rootDirectory={0} and installDirectory={1}", editRootDirectory, editInstallDirectory);
-                PinnedExecutableHelper.UpdatePinnedExecutables(editRootDirectory, editInstallDirectory, false, version, overwrite, _manifest);
+                Logger.Info("UpdateController:rootDirectory={0} and installDirectory={1}", rootDirectory, installDirectory);
+                PinnedExecutableHelper.UpdatePinnedExecutables(rootDirectory, installDirectory, false, version, overwrite, _manifest);
 
                 _installationProgress.UpdateOverallStatus(70, "Pinned applications", "Creating");
 
                 _installationProgress.UpdateOverallStatus(80, "Registry", "Create uninstall");
-                bool isClickonceManifest = false;
-                if (_isClickOnceUpgrade)
-                {
-                    isClickonceManifest = true;
-                }
-                AddRemoveProgramHelper.CreateUninstallerRegistryEntry(_manifest, InitialManifestLocation, isClickonceManifest);
+                AddRemoveProgramHelper.CreateUninstallerRegistryEntry(_manifest, InitialManifestLocation, _isClickOnceUpgrade);
                 
                 string workingDirectory = ManifestHelper.InstallationDirectory(_manifest);
 
@@ -177,7 +170,7 @@ namespace Updater
                         // Existing rules are removed before registering rules for the new
                         // directory. Firewall failures are logged and do not fail the install.
                         FirewallRules.UnregisterFirewallRules();
-                        FirewallRules.RegisterFirewallRules(editInstallDirectory);
+                        FirewallRules.RegisterFirewallRules(installDirectory);
                     }
                     else
                     {
@@ -301,10 +294,9 @@ namespace Updater
                 string environment = _manifest.Description.Environment;
                 string environmentDirectory = Path.Combine(unzipDirectory, "Environment");
                 environmentDirectory = Path.Combine(environmentDirectory, environment);
-                string destDirectory = unzipDirectory;
                 if (Directory.Exists(environmentDirectory))
                 {
-                    FileHelper.DirectoryCopy(environmentDirectory, destDirectory, true, true);
+                    FileHelper.DirectoryCopy(environmentDirectory, unzipDirectory, true, true);
                 }
             }
             catch (Exception e)
@@ -344,7 +336,7 @@ namespace Updater
                     if (counter % currentIncrement == 0)
                     {
                         var fileName = Path.GetFileName(zipEntry.FileName);
-                        var percentComplete = (int)(((double)counter / (double)totalZipFiles) * 100);
+                        var percentComplete = (int)(((double)counter / totalZipFiles) * 100);
                         progress.UpdateCurrentStatus(percentComplete, fileName);
 
                         remoteStatus.UpdateProgressChanged(_bytesCompleted, _totalBytes, package.Name, percentComplete, _manifest.Identity.Version);
@@ -372,7 +364,6 @@ namespace Updater
             {
                 Directory.CreateDirectory(directory);
             }
-            string rootDirectory = ManifestHelper.InstallationRootDirectory(_manifest);
             string executableFilePath = Path.Combine(directory, "updater.exe");
             Assembly assembly = Assembly.GetEntryAssembly();
             if (assembly != null)
@@ -409,12 +400,10 @@ namespace Updater
                     var t1installerVersion = new Version(installerVersion);
                     if (t1installedVersion < new Version(6, 3, 0, 0) && t1installerVersion >= new Version(6, 3, 0, 0))
                     {
-                        string rootDirectory = ManifestHelper.InstallationRootDirectory(_manifest);
                         var restartUpdatedName = Path.Combine(directory, Constants.latestRestartExecutable);
                         if (!string.IsNullOrEmpty(installedVersionLocation))
                         {
-                            var oldexists = installedVersionLocation;
-                            var restartOldexistName = Path.Combine(oldexists, Constants.oldRestartExecutable);
+                            var restartOldexistName = Path.Combine(installedVersionLocation, Constants.oldRestartExecutable);
                             try
                             {
                                 Logger.Info("CopyRestartExecutableToDirectory:Copying restart executable from {0} to {1}", restartUpdatedName, restartOldexistName);
@@ -432,7 +421,7 @@ namespace Updater
                                 foreach (var file in Constants.RestartExeDependentFiles)
                                 {
                                     restartUpdatedName = Path.Combine(directory, file);
-                                    restartOldexistName = Path.Combine(oldexists, file);
+                                    restartOldexistName = Path.Combine(installedVersionLocation, file);
                                     File.Copy(restartUpdatedName, restartOldexistName, true);
                                     Logger.Info("CopyRestartExecutableToDirectory:Copied file from {0} to {1}", restartUpdatedName, restartOldexistName);
                                 }

@@ -266,7 +266,7 @@ namespace Updater.Shell
                 {
                     try
                     {
-                        Logger.Info($"PinnedExecutableHelper: Found pinned application: " + file);
+                        Logger.Info("PinnedExecutableHelper: Found pinned application: " + file);
                         return new ShellLink(file.FullName);
                     }
                     catch (Exception ex)
@@ -525,7 +525,7 @@ namespace Updater.Shell
                     if (!File.Exists(newStartMenuShortcut))
                     {
                         Logger.Info("CopyShortcutfromStartMenuToSyncAppModelID : shortcut {0} at start menu does not exist.", newStartMenuShortcut);
-                        Logger.Info($"CopyShortcutfromStartMenuToSyncAppModelID : checking if startmenu shortcut with duplicate name exist.");
+                        Logger.Info("CopyShortcutfromStartMenuToSyncAppModelID : checking if startmenu shortcut with duplicate name exist.");
                         // The out value replaces the expected path and is what gets copied below.
                         Shell.ShortcutHelper.IsShortcutFileExist(path, resolveTargetName, out newStartMenuShortcut);
                     }

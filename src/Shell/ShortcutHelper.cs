@@ -83,7 +83,6 @@ namespace Updater.Shell
                     // Passing true creates the link directory when it is missing, so the install
                     // below can save into it.
                     shortcut = GetLinkTarget(linkDirectory, linkTargetName, true, version);
-                    bool shortcutAlreadyAlreadyExistInLocation = File.Exists(shortcut);
                     try
                     {
                         if (!updateOnly)

@@ -403,7 +403,7 @@ namespace Updater.Utility
                         bytesProcessed += size;
                         _totalDownloadedBytes += size;
 
-                        double wholeFilePercent = ((double)bytesProcessed / (double)totalSize) * 100.0;
+                        double wholeFilePercent = ((double)bytesProcessed / totalSize) * 100.0;
 
                         if ((wholeFilePercent - remoteLastPercentage) >= 5)
                         {
@@ -434,7 +434,7 @@ namespace Updater.Utility
                                 clientDownloadedBytes = clientDownloadedBytes / 1000;
                             }
                            
-                            string filename = string.Empty; ;
+                            string filename = string.Empty;
 
                             _remoteStatus.UpdateProgressChanged(clientDownloadedBytes, totalSize, filename, (int)wholeFilePercent, version);
                         }

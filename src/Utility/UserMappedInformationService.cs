@@ -304,7 +304,7 @@ namespace Updater.Utility
                     // Uses local time; the day check and each slot check read DateTime.Now
                     // separately, so a call straddling midnight or a slot edge can see two
                     // different times.
-                    if (DateTime.Now.DayOfWeek == DayOfWeek.Saturday || (int)DateTime.Now.DayOfWeek == (int)DayOfWeek.Sunday)
+                    if (DateTime.Now.DayOfWeek == DayOfWeek.Saturday || DateTime.Now.DayOfWeek == DayOfWeek.Sunday)
                     {
                         // Override all throttling. It's weekend.
                         Logger.Info("SetMaximumBytesPerSecond. No Throttling. It's weeekend - {0}. ", DateTime.Now.DayOfWeek);

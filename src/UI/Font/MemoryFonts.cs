@@ -27,7 +27,7 @@ namespace Updater.UI.Font
             // The font bytes go into unmanaged memory because both AddFontMemResourceEx and
             // AddMemoryFont take a pointer.
             pointer = Marshal.AllocCoTaskMem(fontResource.Length);
-            System.Runtime.InteropServices.Marshal.Copy(fontResource, 0, pointer, fontResource.Length);
+            Marshal.Copy(fontResource, 0, pointer, fontResource.Length);
             AddFontMemResourceEx(pointer, (uint) fontResource.Length, IntPtr.Zero, ref fontCount);
             // PrivateFontCollection only lists families loaded here; each call appends, so GetFont
             // indexes follow the order fonts were added. The collection reads the font from this
@@ -40,7 +40,7 @@ namespace Updater.UI.Font
         /// </summary>
         public static System.Drawing.Font GetFont(int fontIndex, float fontSize = 20, FontStyle fontStyle = FontStyle.Regular)
         {
-            return new System.Drawing.Font(MemoryFonts.pfc.Families[fontIndex],
+            return new System.Drawing.Font(pfc.Families[fontIndex],
                                            fontSize, fontStyle);
         }
 
