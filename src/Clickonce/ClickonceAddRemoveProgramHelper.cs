@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Microsoft.Win32;
+using Updater.Shell;
 using Updater.Utility;
 
 namespace Updater.Clickonce
@@ -11,13 +12,11 @@ namespace Updater.Clickonce
     /// </summary>
     public static class ClickonceAddRemoveProgramHelper
     {
-        internal const string UninstallRegSubKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
-
         public static string FindPublisherName(bool isQa)
         {
             foreach (string name in FindEntries(isQa))
             {
-                using (RegistryKey entry = Registry.CurrentUser.OpenSubKey(UninstallRegSubKey + "\\" + name))
+                using (RegistryKey entry = Registry.CurrentUser.OpenSubKey(AddRemoveProgramHelper.uninstallRegSubKey + "\\" + name))
                 {
                     return entry.GetValue("Publisher") as string ?? string.Empty;
                 }
@@ -32,7 +31,7 @@ namespace Updater.Clickonce
         {
             string key = isQa ? UninstallClickonce.QACertificateKey : UninstallClickonce.ProductionCertificateKey;
             var entries = new List<string>();
-            using (RegistryKey uninstallKey = Registry.CurrentUser.OpenSubKey(UninstallRegSubKey))
+            using (RegistryKey uninstallKey = Registry.CurrentUser.OpenSubKey(AddRemoveProgramHelper.uninstallRegSubKey))
             {
                 if (uninstallKey == null)
                 {

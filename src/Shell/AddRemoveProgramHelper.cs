@@ -14,7 +14,7 @@ namespace Updater.Shell
     /// </summary>
     public class AddRemoveProgramHelper
     {
-        const string uninstallRegSubKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
+        internal const string uninstallRegSubKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
 
         /// <summary>
         /// Creates a registry entry in HKCU for uninstalling an installed package.

@@ -46,7 +46,7 @@ namespace Updater.Utility
             {
                 string name = (string)key.Attribute("name");
                 Logger.Info("Importing uninstall entry {0}", name);
-                using (RegistryKey entry = Registry.CurrentUser.CreateSubKey(ClickonceAddRemoveProgramHelper.UninstallRegSubKey + "\\" + name))
+                using (RegistryKey entry = Registry.CurrentUser.CreateSubKey(AddRemoveProgramHelper.uninstallRegSubKey + "\\" + name))
                 {
                     foreach (XElement value in key.Elements("value"))
                     {
@@ -66,7 +66,7 @@ namespace Updater.Utility
             {
                 try
                 {
-                    using (RegistryKey uninstallKey = Registry.CurrentUser.OpenSubKey(ClickonceAddRemoveProgramHelper.UninstallRegSubKey, true))
+                    using (RegistryKey uninstallKey = Registry.CurrentUser.OpenSubKey(AddRemoveProgramHelper.uninstallRegSubKey, true))
                     {
                         string displayName, folderName, fileName;
                         using (RegistryKey entry = uninstallKey.OpenSubKey(entries[i]))
